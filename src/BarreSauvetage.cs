@@ -4,6 +4,7 @@
  * character.
  */
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 
 namespace SecteurFacile;

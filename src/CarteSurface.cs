@@ -38,7 +38,7 @@ sealed class CarteSurface : Avalonia.Controls.Control
             // edge.
             if (rectangle.Bottom > hauteur) break;
             g.DrawRectangle(Couleurs[etat], null, rectangle);
-            if ((Etat)etat == Etat.Defectueux)
+            if ((Etat)etat == Etat.Irreparable)
                 g.DrawRectangle(Ui.Rouge, null, rectangle.Deflate(Math.Max(1, taille / 5)));
         }
     }

@@ -168,7 +168,7 @@ public static class Disques
             // colon at index 1 and yields -1, as does any exception.
             if (racine.Length < 2 || racine[1] != ':') return -1;
             using var h = Win.Ouvrir(@"\\.\" + racine[..2]);
-            return h.IsInvalid ? -1 : Win.Etendue(h).disque;
+            return h.IsInvalid ? -1 : Win.Etendue(h).Numero;
         }
         catch { return -1; }
     }

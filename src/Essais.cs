@@ -95,10 +95,10 @@ public static class Essais
         c.Marquer(3_900, 200, '+');
         c.Marquer(9_000, 1_000, '+');
         var tout = c.Tout();
-        var colle = tout[0].Debut == 0 && tout[^1].Debut + tout[^1].Longueur == 10_000;
-        for (var i = 1; i < tout.Count; i++) { if (tout[i].Debut != tout[i - 1].Debut + tout[i - 1].Longueur || tout[i].État == tout[i - 1].État) { colle = false; } }
+        var colle = tout[0].pos == 0 && tout[^1].pos + tout[^1].len == 10_000;
+        for (var i = 1; i < tout.Count; i++) { if (tout[i].pos != tout[i - 1].pos + tout[i - 1].len || tout[i].etat == tout[i - 1].etat) { colle = false; } }
         verifier(colle && c.Octets('+') == 5_100 && c.Octets('*') == 800 && c.Octets('-') == 100 && c.Octets('?') == 4_000 && tout.Count == 6,
-            "carte du sauvetage : " + string.Join(" ", tout.Select(z => $"{z.Debut}+{z.Longueur}{z.État}")));
+            "carte du sauvetage : " + string.Join(" ", tout.Select(z => $"{z.pos}+{z.len}{z.etat}")));
         var chemin = Path.Combine(dossier, "carte.map");
         c.Enregistrer(chemin, 4_200);
         var recu = CarteSauvetage.Charger(chemin, 10_000);
@@ -139,8 +139,8 @@ public static class Essais
         var b1 = s1.Lancer(faux, new OptionsSurface(), CancellationToken.None);
         verifier(s1.Mauvais.SequenceEqual(new (long, int)[] { (1_000, 2), (5_000, 1), (20_000, 1), (70_000, 1) })
                  && s1.SecteursMauvais == 5 && !faux.EnEcriture,
-            "test de surface : " + string.Join(", ", s1.Mauvais.Select(m => $"{m.Debut}×{m.Nombre}")) + " → " + b1);
-        verifier(s1.Carte.Count(e => e == Etat.Mauvais) == 4 && s1.Carte.All(e => e != Etat.NonNecessaire)
+            "test de surface : " + string.Join(", ", s1.Mauvais.Select(m => $"{m.Debut}×{m.Longueur}")) + " → " + b1);
+        verifier(s1.Carte.Count(e => e == Etat.Mauvais) == 4 && s1.Carte.All(e => e != Etat.NonTeste)
                  && faux.Donnees.AsSpan().SequenceEqual(avant2),
             "carte : 4 cases mauvaises, tout le reste testé, rien d'écrit pendant un test seul");
 
@@ -186,7 +186,7 @@ public static class Essais
             string b;
             using (var f = new DestinationFichier(chemin, d.Longueur))
             {
-                b = s.Lancer(d, f, carte: chemin + ".map", null, CancellationToken.None);
+                b = s.Lancer(d, f, fichierCarte: chemin + ".map", null, CancellationToken.None);
             }
             var contenu = File.ReadAllBytes(chemin);
             var ok = s.Carte.Octets('-') == 24 * 512 && s.Carte.Octets('+') == d.Longueur - 24 * 512;
@@ -211,7 +211,7 @@ public static class Essais
         string rapport;
         using (var f = new DestinationFichier(image, d2.Longueur))
         {
-            rapport = s1.Lancer(d2, f, carte: carte, null, CancellationToken.None);
+            rapport = s1.Lancer(d2, f, fichierCarte: carte, null, CancellationToken.None);
         }
         var pertes = s1.Carte.Octets('-');
         verifier(pertes == (étendue + 1) * 512 && s1.Carte.Octets('+') == d2.Longueur - pertes
@@ -223,7 +223,7 @@ public static class Essais
         var s2 = new Sauvetage { Reprises = 5 };
         using (var f = new DestinationFichier(image, d2.Longueur))
         {
-            rapport = s2.Lancer(d2, f, carte: carte, chargée, CancellationToken.None);
+            rapport = s2.Lancer(d2, f, fichierCarte: carte, chargée, CancellationToken.None);
         }
         verifier(chargée is not null && s2.Carte.Octets('-') == étendue * 512, "sauvetage repris avec la carte : " + rapport);
 
@@ -246,7 +246,7 @@ public static class Essais
         var tache = Task.Run(() =>
         {
             using var f = new DestinationFichier(image, d3.Longueur);
-            return s3.Lancer(d3, f, carte: carte, null, arret.Token);
+            return s3.Lancer(d3, f, fichierCarte: carte, null, arret.Token);
         });
         while (s3.Position < 8 * 1024 * 1024 && !tache.IsCompleted) { Thread.Sleep(1); }
         arret.Cancel();
@@ -256,7 +256,7 @@ public static class Essais
         var s4 = new Sauvetage();
         using (var f = new DestinationFichier(image, d3.Longueur))
         {
-            s4.Lancer(d3, f, carte: carte, arrêt, CancellationToken.None);
+            s4.Lancer(d3, f, fichierCarte: carte, arrêt, CancellationToken.None);
         }
         verifier(plusLoin > 0 && s4.Carte.Octets('+') == d3.Longueur && File.ReadAllBytes(image).SequenceEqual(d3.Donnees),
             "sauvetage arrêté à " + Format.Taille(plusLoin) + " puis continué jusqu'au bout : image identique");
@@ -819,7 +819,7 @@ public static class Essais
                 Volumes.Vider(v!);
                 using var d = Disques.Ouvrir(disque);
                 using var f = new DestinationFichier(fichier, d.Longueur);
-                var rapport = new Sauvetage().Lancer(d, f, carte: fichier + ".map", null, CancellationToken.None);
+                var rapport = new Sauvetage().Lancer(d, f, fichierCarte: fichier + ".map", null, CancellationToken.None);
                 verifier(rapport.StartsWith("Sauvetage complet"), $"sauvetage du disque virtuel vers une image ({quoi}) : {rapport}");
             }
             // Avant les suppressions : une image du disque tel qu'il a été rempli

@@ -68,6 +68,76 @@ public sealed class Fenetre : Window
     public bool Occupe  => tache != null;
 
     /// <summary>
+    /// Lays out the disk list, the tabs and their pages, and the status line; the pages exist
+    /// before the list gets its first disks. Once the window is open, the disks are read, then an
+    /// automatic repair or the demo runs.
+    /// </summary>
+    public Fenetre()
+    {
+        Title = "Secteur Facile" + (Program.Demo ? " · démonstration" : "");
+        Width = 1280; Height = 860; MinWidth = 960; MinHeight = 600;
+        Background = Ui.Fond;
+
+        listeDisques = new ListBox { Background = Ui.Creux, ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<InfoDisque>(ModeleDisque) };
+        listeDisques.SelectionChanged += ListeDisquesSelectionChange;
+        var relire = Ui.Bouton("Relire la liste des disques", null, aide: "Après avoir branché ou rebranché un disque (F5).");
+        relire.Click += RelireClic;
+        relire.HorizontalAlignment = HorizontalAlignment.Stretch;
+        var gauche = new DockPanel { Margin = new Thickness(12, 12, 0, 12) };
+        var titreDisques = Ui.Texte("Disques", 15.5, true);
+        titreDisques.Margin = new Thickness(2, 0, 0, 8);
+        DockPanel.SetDock(titreDisques, Dock.Top);
+        DockPanel.SetDock(relire, Dock.Bottom);
+        relire.Margin = new Thickness(0, 8, 0, 0);
+        gauche.Children.Add(titreDisques);
+        gauche.Children.Add(relire);
+        gauche.Children.Add(listeDisques);
+
+        Sante = new PageSante(this);
+        Secteurs = new PageSecteurs(this);
+        Sauvetage = new PageSauvetage(this);
+        Fichiers = new PageFichiers(this);
+        Recup = new PageRecuperation(this);
+        var barreOnglets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        var zone = new Panel { Margin = new Thickness(0, 12, 0, 0) };
+        AjouterOnglet("Santé", Sante, "Ce que le disque dit de lui-même (SMART)", barreOnglets, zone);
+        AjouterOnglet("Secteurs", Secteurs, "Tester la surface et réparer les secteurs abîmés", barreOnglets, zone);
+        AjouterOnglet("Sauvetage", Sauvetage, "Copier un disque qui lâche vers une image ou un autre disque", barreOnglets, zone);
+        AjouterOnglet("Système de fichiers", Fichiers, "Vérifier et réparer les lecteurs (chkdsk), réparer l'amorçage NTFS", barreOnglets, zone);
+        AjouterOnglet("Récupération", Recup, "Retrouver des fichiers supprimés ou perdus", barreOnglets, zone);
+        AjouterOnglet("Aide", PageAide(), "Dans quel ordre s'y prendre, et ce que chaque chose veut dire", barreOnglets, zone);
+        var droite = new DockPanel { Margin = new Thickness(12) };
+        DockPanel.SetDock(barreOnglets, Dock.Top);
+        droite.Children.Add(barreOnglets);
+        droite.Children.Add(zone);
+
+        etat = Ui.Texte("Prêt.", 13, false, Ui.Doux);
+        btnArret = Ui.Bouton("Arrêter", Arreter, danger: true, aide: "Arrête le travail en cours. Ce qui est fait est gardé.");
+        btnArret.IsVisible = false;
+        var bas = new DockPanel { Background = Ui.Barre };
+        var dansBas = Ui.Rangee(12, btnArret, etat);
+        dansBas.Margin = new Thickness(12, 6);
+        bas.Children.Add(dansBas);
+
+        var grille = new Grid { ColumnDefinitions = new("300,*"), RowDefinitions = new("*,Auto") };
+        grille.Children.Add(Ui.Dans(gauche, 0, 0));
+        grille.Children.Add(Ui.Dans(droite, 0, 1));
+        grille.Children.Add(Ui.Dans(bas, 1, 0, 2));
+        Content = grille;
+
+        Montrer(0);
+        if (int.TryParse(Program.Option("--onglet"), out var onglet)) Montrer(onglet);
+        Closing += Fermeture;
+        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.F5 && !Occupe) Relire(); };
+        Opened += async (_, _) =>
+        {
+            await ChargerDisques();
+            if (int.TryParse(Program.Option("--reparer"), out var numero)) await ReparerAuto(numero, Program.Option("--serie") ?? "");
+            await PreparerDemo();
+        };
+    }
+
+    /// <summary>
     /// Shows page n and highlights its tab, hiding all others; an index outside the tab range is
     /// ignored and leaves the display unchanged.
     /// </summary>

@@ -73,7 +73,7 @@ namespace SecteurFacile
                 aide: "Répare, relit toute la surface et déplace les fichiers hors des secteurs abîmés (chkdsk /f /r). Peut prendre plusieurs heures sur un gros disque.");
             btnDemarrage = Ui.Bouton("Réparer au prochain démarrage", () => AuDemarrage(),
                 aide: "Pour le lecteur de Windows : la réparation se fera avant l'ouverture de Windows, au prochain redémarrage.");
-            btnAmorce = Ui.Bouton("Réparer le secteur d'amorçage", () => ReparerAmorce(), libre: true,
+            btnAmorce = Ui.Bouton("Réparer le secteur d'amorçage", () => ReparerAmorce(), principal: true,
                 aide: "Remet la copie de secours du premier secteur du lecteur. C'est souvent ce qui rend un lecteur « RAW ».");
 
             var expl = Ui.Texte("Les lecteurs du disque choisi. Si Windows réclame de formater un lecteur ou le montre « RAW », ne formate pas : essaie d'abord ici, puis l'onglet Récupération.", 13, false, Ui.Doux);
@@ -199,7 +199,7 @@ namespace SecteurFacile
                     "Réparer le lecteur " + v.Titre.Trim() + " ?\n\nIl sera mis hors service pendant la réparation : ferme les fichiers et les fenêtres qui s'en servent." +
                     (mode == SystemeFichiers.Mode.ReparerAFond ? "\n\nLa réparation à fond relit toute la surface : compte plusieurs heures pour un gros disque." : "") +
                     "\n\nSi le disque est en mauvais état (onglet Santé), fais un Sauvetage avant : une réparation fait beaucoup travailler le disque.",
-                    "Réparer", "Annuler", prudent: true)) return;
+                    "Réparer", "Annuler", danger: true)) return;
             // The buffer is cleared and marked dirty, so the first refresh also empties the old
             // output.
             lock (lignes) { lignes.Clear(); derniereProvisoire = false; sale = true; }
@@ -249,7 +249,7 @@ namespace SecteurFacile
             if (liste.SelectedItem is not Volume v) return;
             if (!await Dialogues.Question(f,
                     "Réparer le secteur d'amorçage de " + v.Titre.Trim() + " ?\n\nLa copie de secours (gardée par NTFS à la fin du lecteur) va être recopiée sur le premier secteur. L'ancien secteur est d'abord enregistré dans Documents\\Secteur Facile\\Copies, pour pouvoir revenir en arrière.",
-                    "Réparer", "Annuler", prudent: true)) return;
+                    "Réparer", "Annuler", danger: true)) return;
             // No refresh callback is passed because this work writes no output lines.
             var issue = await f.Travailler("Réparation du secteur d'amorçage…", ct =>
             {

@@ -119,7 +119,7 @@ internal sealed class PageRecuperation : UserControl
                 Ui.Dans(Ui.Cadre(Ui.Colonne(8,
                     titre,
                     Ui.Rangee(8, sources, Ui.Bouton("Ouvrir une image de disque…", () => _ = OuvrirImage(),
-                        tip: "Travailler sur l'image faite par le Sauvetage, plutôt que sur le disque abîmé lui-même")),
+                        aide: "Travailler sur l'image faite par le Sauvetage, plutôt que sur le disque abîmé lui-même")),
                     Ui.Rangee(8, mode, Ui.Bouton("Analyser", () => _ = Analyser(), principal: true)),
                     note), 14), 0, 0),
                 Ui.Dans(Ui.Rangee(8, filtreGenre, filtreNom, compte), 1, 0),

@@ -81,15 +81,15 @@ sealed class PageSecteurs : UserControl
 
         var actions = Ui.Rangee(8,
             Ui.Bouton("Tester (lecture seule)", () => Lancer(false),
-                moi: true, hint: "Lit tout le disque et mesure chaque bloc. Rien n'est écrit : aucun risque."),
+                principal: true, aide: "Lit tout le disque et mesure chaque bloc. Rien n'est écrit : aucun risque."),
             Ui.Bouton("Tester et réparer", () => Lancer(true),
-                danger: true, hint: "Teste, puis répare les secteurs abîmés trouvés."),
+                danger: true, aide: "Teste, puis répare les secteurs abîmés trouvés."),
             btnPause);
 
         var zone = Ui.Rangee(8,
-            Ui.Texte("Zone : de", 13, color: Ui.Doux), de,
-            Ui.Texte("% à", 13, color: Ui.Doux), a,
-            Ui.Texte("% du disque", 13, color: Ui.Doux));
+            Ui.Texte("Zone : de", 13, couleur: Ui.Doux), de,
+            Ui.Texte("% à", 13, couleur: Ui.Doux), a,
+            Ui.Texte("% du disque", 13, couleur: Ui.Doux));
         var options = new WrapPanel { Orientation = Orientation.Horizontal };
         foreach (var c in new Control[] { zone, essais, remplacer, rafraichir })
         {

@@ -26,6 +26,12 @@ public sealed class ErreurDisque(int code, string message) : IOException(message
 
 public sealed class LecteurOccupe(string message) : IOException(message);
 
+/// <summary>
+/// État d'une case de la carte, dans l'ordre de la légende de PageSecteurs et de
+/// CarteSurface.Couleurs, que Compte indexe.
+/// </summary>
+public enum Etat : byte { NonTeste, Rapide, Bon, Lent, TresLent, Faible, Repare, Remplace, Mauvais, Irreparable }
+
 public sealed class Surface
 {
     public const int Cases = 6000;              // résolution de la carte (~800 ko d'écran)

@@ -60,7 +60,7 @@ internal static class Win
     /// Opens an existing device shared for reading and writing, by default with
     /// FILE_FLAG_NO_BUFFERING.
     /// </summary>
-    public static SafeFileHandle Ouvrir(string chemin, uint acces, uint options = FILE_FLAG_NO_BUFFERING) =>
+    public static SafeFileHandle Ouvrir(string chemin, uint acces = 0, uint options = FILE_FLAG_NO_BUFFERING) =>
         CreateFileW(chemin, acces, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, options, IntPtr.Zero);
 
     public static string Message(int err) => new Win32Exception(err).Message + $" (code {err})";

@@ -1,4 +1,7 @@
 /*
+ * The Avalonia application, whose desktop lifetime opens the main window, and the dark-themed
+ * controls and modal dialogs that the rest of the interface shares.
+ *
  * Builds the dark-themed controls and modal dialogs that the rest of the interface shares. The Ui
  * palette brushes are created once and reused by the builders and by Dialogues. The builders
  * return ready-made Avalonia controls, so calls can be nested into a whole layout in one
@@ -22,6 +25,18 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 
 namespace SecteurFacile;
+
+/// <summary>L'application : thème Fluent sombre, et la fenêtre principale au démarrage.</summary>
+public partial class App : Application
+{
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime bureau) bureau.MainWindow = new Fenetre();
+        base.OnFrameworkInitializationCompleted();
+    }
+}
 
 /// <summary>
 /// Static helpers, so any control can be built without holding an instance.
