@@ -215,15 +215,15 @@ namespace SecteurFacile
             }, Rafraichir);
             // A null result leaves the verdict empty and skips the disk reload.
             if (issue == null) return;
+            // After a repair the disks are reloaded, so the list and readability reflect the
+            // volume's new state. It comes first, because showing the disk again clears the verdict.
+            if (mode != SystemeFichiers.Mode.Verifier)
+                await f.ChargerDisques();
             verdict.Text = issue;
             // Exit code 0 is shown in green, 1 or 2 in normal ink, and anything else, including
             // -1, in orange.
             verdict.Foreground = code == 0 ? Ui.Vert
                 : code is 1 or 2 ? Ui.Encre : Ui.Orange;
-            // After a repair the disks are reloaded, so the list and readability reflect the
-            // volume's new state.
-            if (mode != SystemeFichiers.Mode.Verifier)
-                await f.ChargerDisques();
         }
 
         async Task AuDemarrage()
@@ -261,10 +261,11 @@ namespace SecteurFacile
                 return "Secteur d'amorçage réparé. L'ancien secteur est gardé ici : " + trouve;
             }, null);
             if (issue == null) return;
+            // The disks are reloaded first, because showing the disk again clears the verdict.
+            await f.ChargerDisques();
             // The restart advice is added to the message, followed by a hint to run a repair once
             // the drive is readable again.
             verdict.Text = issue + "  Débranche et rebranche le disque (ou redémarre) pour que Windows le relise, puis lance « Réparer ».";
-            await f.ChargerDisques();
         }
     }
 }

@@ -20,7 +20,7 @@ public static class Program
 
     /// <summary>Documents\Secteur Facile : les journaux, les cartes de sauvetage et les copies.</summary>
     public static string DossierDocuments =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Secteur Facile");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "Secteur Facile");
 
     /// <summary>L'argument qui suit <paramref name="nom"/>, ou null.</summary>
     public static string? Option(string nom)
