@@ -1,0 +1,158 @@
+/*
+ * File recovery in the Récupération tab's order of calls: an image opened as a source, its
+ * partition table read, the NTFS volume analysed (quick and deep) through a Tranche, the ticked
+ * files copied; the lost partition found again once the MBR is wiped; files found by signature;
+ * and the rules of the copy and of the partition tables.
+ */
+using System.Buffers.Binary;
+using System.Text;
+
+namespace SecteurFacile.Tests;
+
+public class RecuperationTests
+{
+    private const string Supprime = @"Photos\Été 2024\supprimé.jpg", Plage = @"Photos\Été 2024\plage.jpg";
+
+    private static string Dossier() => Directory.CreateTempSubdirectory().FullName;
+
+    [Fact]
+    public void UneImageDonneSaPartitionEtSesFichiersSupprimesCopiesALIdentique()
+    {
+        using var image = new ImageDisque(Images.Disque0, false);
+        Assert.Throws<InvalidOperationException>(image.OuvrirEcriture);
+        var p = Assert.Single(Partitions.Lire(image));
+        Assert.Equal(("NTFS", Images.Debut, Images.Partition), (p.Type, p.Debut, p.Longueur));
+        using var tranche = new Tranche(image, p.Debut, p.Longueur, p.Nom);
+        var ntfs = Ntfs.Ouvrir(tranche)!;
+        foreach (bool profonde in new[] { true, false })
+        {
+            var trouves = ntfs.Analyser(profonde, CancellationToken.None);
+            Assert.True(Assert.Single(trouves, x => x.Chemin == Supprime).Supprime);
+            Assert.False(Assert.Single(trouves, x => x.Chemin == Plage).Supprime);
+        }
+        var fichiers = ntfs.Analyser(false, CancellationToken.None);
+        string dossier = Dossier();
+        var r = new Recuperation();
+        r.Copier(tranche, ntfs, fichiers.Where(x => x.Chemin is Supprime or Plage), dossier, CancellationToken.None);
+        Assert.Equal((2, 0, 0), (r.Faits, r.Abimes, r.Echecs));
+        Assert.Equal(Images.Supprime, File.ReadAllBytes(Path.Combine(dossier, "Photos", "Été 2024", "supprimé.jpg")));
+        Assert.Equal(Images.Plage, File.ReadAllBytes(Path.Combine(dossier, "Photos", "Été 2024", "plage.jpg")));
+        Assert.Empty(r.Rapport);
+    }
+
+    [Fact]
+    public void LaPartitionPerdueSeRetrouveSansLaTable()
+    {
+        string copie = Images.Copie();
+        using (var f = File.OpenWrite(copie)) f.Write(new byte[512]);
+        using var image = new ImageDisque(copie, false);
+        Assert.Empty(Partitions.Lire(image));
+        var p = Assert.Single(Partitions.ChercherNtfs(image, null, CancellationToken.None));
+        Assert.Equal((Images.Debut, Images.Partition), (p.Debut, p.Longueur));
+        var ntfs = Ntfs.Ouvrir(new Tranche(image, p.Debut, p.Longueur, p.Nom))!;
+        Assert.Contains(ntfs.Analyser(false, CancellationToken.None), x => x.Chemin == Supprime);
+    }
+
+    /// <summary>A PNG, a WAV and a PDF, laid on sector boundaries of an otherwise empty image.</summary>
+    private static (string Chemin, (long Debut, byte[] Contenu)[] Fichiers) ImageParSignatures()
+    {
+        var png = new MemoryStream();
+        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]);
+        foreach (var (type, n) in new[] { ("IHDR", 13), ("IDAT", 5000), ("IEND", 0) })
+        {
+            png.Write(BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(n)));
+            png.Write(Encoding.ASCII.GetBytes(type));
+            png.Write(Images.Aleatoire(n + 4, n));
+        }
+        var wav = Images.Aleatoire(20_044, 5);
+        "RIFF"u8.CopyTo(wav);
+        BitConverter.TryWriteBytes(wav.AsSpan(4), wav.Length - 8);
+        "WAVEfmt "u8.CopyTo(wav.AsSpan(8));
+        var pdf = Encoding.ASCII.GetBytes("%PDF-1.7\n" + new string('x', 3000) + "\n%%EOF\n");
+        (long, byte[])[] fichiers = [(10 * 512, png.ToArray()), (1000 * 512, wav), (3000 * 512, pdf)];
+        string chemin = Path.Combine(Dossier(), "signatures.img");
+        using var f = File.Create(chemin);
+        f.SetLength(4 << 20);
+        foreach (var (debut, contenu) in fichiers) { f.Position = debut; f.Write(contenu); }
+        return (chemin, fichiers);
+    }
+
+    [Fact]
+    public void ParSignaturesLesFichiersSontRetrouvesEtCopiesEntiers()
+    {
+        var (chemin, attendus) = ImageParSignatures();
+        using var image = new ImageDisque(chemin, false);
+        var trouves = new Signatures().Analyser(image, CancellationToken.None);
+        Assert.Equal([@"Par type\png\png 00001.png", @"Par type\wav\wav 00001.wav", @"Par type\pdf\pdf 00001.pdf"], trouves.Select(x => x.Chemin));
+        string dossier = Dossier();
+        var r = new Recuperation();
+        r.Copier(image, null, trouves, dossier, CancellationToken.None);
+        Assert.Equal(3, r.Faits);
+        for (int i = 0; i < 3; i++)
+            Assert.Equal(attendus[i].Contenu, File.ReadAllBytes(Path.Combine([dossier, .. trouves[i].Chemin.Split('\\')])));
+    }
+
+    [Fact]
+    public void UnFichierSupprimeVideNEstPasCopieEtUnDoublonGardeLesDeux()
+    {
+        var d = new FauxDisque(1 << 20, 6);
+        d.Donnees.AsSpan(0, 8192).Clear();
+        Fichier Zeros(bool supprime) => new() { Nom = "a.txt", Dossier = "Docs", Taille = 4096, Debut = 0, Supprime = supprime, Etat = "Bon" };
+        Fichier Plein() => new() { Nom = "a.txt", Dossier = "Docs", Taille = 4096, Debut = 8192, Supprime = true, Etat = "Bon" };
+        string dossier = Dossier();
+        var r = new Recuperation();
+        r.Copier(d, null, [Zeros(true), Zeros(false), Plein()], dossier, CancellationToken.None);
+        Assert.Equal((1, 2), (r.Vides, r.Faits));
+        Assert.StartsWith("VIDE", Assert.Single(r.Rapport));
+        Assert.Equal(new byte[4096], File.ReadAllBytes(Path.Combine(dossier, "Docs", "a.txt")));
+        Assert.Equal(d.Donnees.AsSpan(8192, 4096).ToArray(), File.ReadAllBytes(Path.Combine(dossier, "Docs", "a (2).txt")));
+    }
+
+    [Theory]
+    [InlineData("facture: mars?.pdf", "facture_ mars_.pdf")]
+    [InlineData("CON.txt", "_CON.txt")]
+    [InlineData("fin. ", "fin")]
+    [InlineData("", "_")]
+    public void LesNomsDeviennentAcceptablesPourWindows(string nom, string propre) => Assert.Equal(propre, Recuperation.NomPropre(nom));
+
+    [Fact]
+    public void LesTablesEtenduesEtGpt()
+    {
+        var mbr = new FauxDisque(8 << 20, 7);
+        void Entree(int ebr, int i, byte type, long debut, long n)
+        {
+            var e = mbr.Donnees.AsSpan(ebr * 512 + 446 + i * 16, 16);
+            e.Clear();
+            e[4] = type;
+            BinaryPrimitives.WriteUInt32LittleEndian(e[8..], (uint)debut);
+            BinaryPrimitives.WriteUInt32LittleEndian(e[12..], (uint)n);
+            mbr.Donnees[ebr * 512 + 510] = 0x55; mbr.Donnees[ebr * 512 + 511] = 0xAA;
+        }
+        for (int i = 0; i < 4; i++) Entree(0, i, 0, 0, 0);
+        Entree(0, 0, 0x07, 2048, 2048);
+        Entree(0, 1, 0x0F, 4096, 12288);
+        Entree(4096, 0, 0x83, 2048, 1024);
+        Entree(4096, 1, 0x05, 4096, 4096);
+        Entree(8192, 0, 0x0C, 2048, 1024);
+        Entree(8192, 1, 0, 0, 0);
+        Assert.Equal([("NTFS ou exFAT", 2048L * 512), ("Linux", 6144L * 512), ("FAT32", 10240L * 512)],
+            Partitions.Lire(mbr).Select(p => (p.Type, p.Debut)));
+
+        var gpt = new FauxDisque(4 << 20, 8);
+        gpt.Donnees.AsSpan(0, 3 * 512).Clear();
+        gpt.Donnees[446 + 4] = 0xEE;
+        gpt.Donnees[510] = 0x55; gpt.Donnees[511] = 0xAA;
+        "EFI PART"u8.CopyTo(gpt.Donnees.AsSpan(512));
+        BinaryPrimitives.WriteInt64LittleEndian(gpt.Donnees.AsSpan(512 + 72), 2);
+        BinaryPrimitives.WriteUInt32LittleEndian(gpt.Donnees.AsSpan(512 + 80), 4);
+        BinaryPrimitives.WriteUInt32LittleEndian(gpt.Donnees.AsSpan(512 + 84), 128);
+        var e = gpt.Donnees.AsSpan(1024, 128);
+        new Guid("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7").TryWriteBytes(e);
+        BinaryPrimitives.WriteInt64LittleEndian(e[32..], 2048);
+        BinaryPrimitives.WriteInt64LittleEndian(e[40..], 4095);
+        Encoding.Unicode.GetBytes("Données").CopyTo(e[56..]);
+        gpt.Donnees.AsSpan(1024 + 128, 3 * 128).Clear();
+        gpt.Donnees.AsSpan(2048 * 512, 16).Clear();
+        Assert.Equal(new Partition("Données", "données Windows", 1 << 20, 1 << 20), Assert.Single(Partitions.Lire(gpt)));
+    }
+}
