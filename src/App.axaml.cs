@@ -1,6 +1,6 @@
 /*
- * The Avalonia application, whose desktop lifetime opens the main window, and the dark-themed
- * controls and modal dialogs that the rest of the interface shares.
+ * The Avalonia application (App.axaml: the Fluent theme, dark), whose desktop lifetime opens the
+ * main window.
  *
  * Builds the dark-themed controls and modal dialogs that the rest of the interface shares. The Ui
  * palette brushes are created once and reused by the builders and by Dialogues. The builders

@@ -128,7 +128,7 @@ public sealed class Fenetre : Window
         Montrer(0);
         if (int.TryParse(Program.Option("--onglet"), out var onglet)) Montrer(onglet);
         Closing += Fermeture;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.F5 && !Occupe) Relire(); };
+        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.F5) Relire(); };
         Opened += async (_, _) =>
         {
             await ChargerDisques();
