@@ -34,10 +34,12 @@ public class DisquesTests
     public void UnDisqueSEcritApresOuvrirEcritureSeulement()
     {
         _ = Images.Dossier;
-        using var d = Disques.Ouvrir(Disques.Lister()[1]);
+        // Disk 0 carries a volume, which is locked first; sector 16 lies before it, out of its way.
+        using var d = Disques.Ouvrir(Disques.Lister()[0]);
         var donnees = Images.Aleatoire(4096, 3);
         Assert.Throws<InvalidOperationException>(() => d.Ecrire(8192, donnees));
         d.OuvrirEcriture();
+        Assert.Equal(1, d.EssaisDeVerrou);
         d.Ecrire(8192, donnees);
         d.FermerEcriture();
         var lu = new byte[4096];
