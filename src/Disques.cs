@@ -97,6 +97,7 @@ public static class Disques
     /// <summary>Dit si le programme a déjà les droits d'administrateur.</summary>
     public static bool EstAdministrateur()
     {
+        if (!OperatingSystem.IsWindows()) return false;   // pas d'administrateur de Windows ailleurs
         using var id = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
     }

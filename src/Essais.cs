@@ -587,7 +587,7 @@ public static class Essais
         foreach (var f in trouvés)
         {
             var p = attendu.FirstOrDefault(p => p.Position == f.Debut);
-            var chemin = Path.Combine(sortie, f.Dossier, f.Nom);
+            var chemin = Path.Combine([sortie, .. f.Dossier.Split('\\'), f.Nom]);
             if (p.Contenu is not null && File.Exists(chemin) && File.ReadAllBytes(chemin).AsSpan().SequenceEqual(p.Contenu)) { exacts++; }
         }
         verifier(exacts == attendu.Count - 1 && rec.Abimes == 1 && rec.Faits == attendu.Count,

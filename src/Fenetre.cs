@@ -133,7 +133,7 @@ public sealed class Fenetre : Window
         {
             await ChargerDisques();
             if (int.TryParse(Program.Option("--reparer"), out var numero)) await ReparerAuto(numero, Program.Option("--serie") ?? "");
-            await PreparerDemo();
+            else await PreparerDemo();
         };
     }
 
@@ -232,7 +232,8 @@ public sealed class Fenetre : Window
         if (!Program.Demo) return SecteurFacile.Disques.Ouvrir(d);
         if (!disquesDemo.TryGetValue(d.Numero, out var f))
         {
-            f = new FauxDisque((int)d.Taille, d.Numero);
+            // In memory: a larger disk (disk 0) gets as many bytes as the smallest demo disk.
+            f = new FauxDisque((int)Math.Min(d.Taille, 268435456L), d.Numero);
             if (d.Numero == 1)
             {
                 // Fixed seed, so disk 1 gets the same damaged positions on every run.

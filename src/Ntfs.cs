@@ -86,9 +86,11 @@ public sealed class Ntfs
         if (!AmorceValide(boot))                                   // amorce abîmée : copie en fin de disque
         {
             // The backup boot sector is read from the drive's last sector, and Note records that
-            // the backup was used.
+            // the backup was used. It belongs to a volume starting at 0 only when its sector count
+            // (offset 40) plus itself fills the drive; otherwise the volume starts further in.
             Lecture.Tolerante(d, d.Longueur - ss, boot);
             if (!AmorceValide(boot)) return null;
+            if ((BinaryPrimitives.ReadInt64LittleEndian(boot.AsSpan(40)) + 1) * BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11)) != d.Longueur) return null;
             n.Note = "Le secteur d'amorçage du début est abîmé : la copie de secours de la fin du lecteur a été utilisée.";
         }
         // Cluster size is the boot sector's bytes per sector times sectors per cluster, not the

@@ -4,16 +4,24 @@
  * named by SECTEUR_FACILE_DISQUES holds PhysicalDriveN.img files, which stand for
  * \\.\PhysicalDriveN (512-byte sectors); without the variable there are no disks. Each primary
  * MBR partition of an image is a volume \\?\Volume{5ecfac11-0000-0000-DDDD-PPPPPPPPPPPP}\ (disk
- * D, partition P) without a letter. Handles are the image files' own descriptors, which .NET
- * closes itself; a failure leaves the Windows error code in errno, where .NET reads it here.
+ * D, partition P) without a letter, but for the first one of PhysicalDrive0.img: that disk stands
+ * for the one Windows runs from, and its first primary partition is the volume C:, which \\.\C:
+ * also opens. A PhysicalDriveN.smart file beside an image (1,024 bytes: the SMART READ DATA table,
+ * then the READ THRESHOLDS table) is what that disk answers to SMART_RCV_DRIVE_DATA; without it,
+ * the disk has no health report. Locking a volume takes an open-file-description lock on its range
+ * of the image, per handle, and fails with access denied while another process holds an fcntl lock
+ * there. Handles are the image files' own descriptors, which .NET closes itself, releasing their
+ * lock; a failure leaves the Windows error code in errno, where .NET reads it here.
  * The project's build makes it into libkernel32.dll.so beside the program.
  */
+#define _GNU_SOURCE                                         /* F_OFD_SETLK, F_OFD_GETLK */
 #include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
 #include <unistd.h>
@@ -43,13 +51,15 @@ static void large(const char *s, WCHAR *w, int n)
     w[i] = 0;
 }
 
-static int image(int n, char *s, size_t t)
+static int fichier(int n, const char *extension, char *s, size_t t)
 {
     const char *d = getenv("SECTEUR_FACILE_DISQUES");
     if (!d || n < 0 || n > 63) return 0;
-    snprintf(s, t, "%s/PhysicalDrive%d.img", d, n);
+    snprintf(s, t, "%s/PhysicalDrive%d.%s", d, n, extension);
     return 1;
 }
+
+static int image(int n, char *s, size_t t) { return fichier(n, "img", s, t); }
 
 /* Start and length of primary partition p of disk n, from its MBR; extended and GPT entries aren't volumes. */
 static int partition(int n, int p, long long *debut, long long *longueur)
@@ -68,6 +78,15 @@ static int partition(int n, int p, long long *debut, long long *longueur)
     *debut = lba * 512LL;
     *longueur = nb * 512LL;
     return 1;
+}
+
+/* The partition of PhysicalDrive0.img that is C:, the volume Windows runs from; -1 if none. */
+static int systeme(void)
+{
+    long long d, l;
+    for (int p = 0; p < 4; p++)
+        if (partition(0, p, &d, &l)) return p;
+    return -1;
 }
 
 static int nom_volume(const WCHAR *w, int *n, int *p)
@@ -100,6 +119,7 @@ HANDLE CreateFileW(const WCHAR *nom, uint32_t acces, uint32_t partage, void *sec
     etroit(nom, s, sizeof s);
     if (sscanf(s, "\\\\.\\PhysicalDrive%d", &n) == 1) { if (!image(n, c, sizeof c)) return echec(2), INVALIDE; }
     else if (nom_volume(nom, &n, &p) && partition(n, p, &debut, &longueur)) { image(n, c, sizeof c); volume = 1; }
+    else if (strcasecmp(s, "\\\\.\\C:") == 0 && (p = systeme()) >= 0 && partition(n = 0, p, &debut, &longueur)) { image(0, c, sizeof c); volume = 1; }
     else return echec(2), INVALIDE;
     int fd = open(c, acces & 0x40000000 ? O_RDWR : O_RDONLY);
     if (fd < 0) return echec(errno == EACCES ? 5 : 2), INVALIDE;
@@ -145,9 +165,16 @@ BOOL FlushFileBuffers(HANDLE h) { return fsync((int)h) == 0 ? 1 : echec(6); }
 static void mettre32(unsigned char *b, int o, uint32_t v) { memcpy(b + o, &v, 4); }
 static void mettre64(unsigned char *b, int o, long long v) { memcpy(b + o, &v, 8); }
 
+/* An open-file-description lock of this handle on its volume's range, or its release. */
+static int verrou(HANDLE h, Poignee *q, short type)
+{
+    struct flock l = { .l_type = type, .l_whence = SEEK_SET, .l_start = q->debut, .l_len = q->longueur };
+    return fcntl((int)h, F_OFD_SETLK, &l);
+}
+
 BOOL DeviceIoControl(HANDLE h, uint32_t code, void *entree, int tailleEntree, void *sortie, int tailleSortie, int *retour, void *ov)
 {
-    unsigned char b[512] = { 0 };
+    unsigned char b[16 + 512] = { 0 };
     int n = 0;
     *retour = 0;
     if (code == 0x900C4) return 1;                          /* FSCTL_SET_SPARSE : les fichiers le sont déjà */
@@ -158,8 +185,32 @@ BOOL DeviceIoControl(HANDLE h, uint32_t code, void *entree, int tailleEntree, vo
     long long taille = st.st_size - st.st_size % 512;
     switch (code)
     {
-    case 0x90018: case 0x9001C: case 0x90020: case 0x70140:  /* verrou, déverrou, démontage, relecture */
+    case 0x90018:                                           /* FSCTL_LOCK_VOLUME */
+        if (q->volume && verrou(h, q, F_WRLCK) != 0)
+        {                                                   /* refusé seulement pour le verrou d'un autre processus */
+            struct flock l = { .l_type = F_WRLCK, .l_whence = SEEK_SET, .l_start = q->debut, .l_len = q->longueur };
+            if (fcntl((int)h, F_OFD_GETLK, &l) == 0 && l.l_type != F_UNLCK && l.l_pid > 0) return echec(5);
+        }
         return 1;
+    case 0x9001C:                                           /* FSCTL_UNLOCK_VOLUME */
+        if (q->volume) verrou(h, q, F_UNLCK);
+        return 1;
+    case 0x90020: case 0x70140:                             /* démontage, relecture */
+        return 1;
+    case 0x7C088:                                           /* SMART_RCV_DRIVE_DATA : la table demandée du fichier .smart */
+    {
+        char c[4096];
+        unsigned char *e = entree;
+        if (tailleEntree < 11 || e[10] != 0xB0 || (e[4] != 0xD0 && e[4] != 0xD1) || !fichier(q->disque, "smart", c, sizeof c)) return echec(1);
+        int fd = open(c, O_RDONLY);
+        if (fd < 0) return echec(1);
+        int ok = pread(fd, b + 16, 512, e[4] == 0xD0 ? 0 : 512) == 512;
+        close(fd);
+        if (!ok) return echec(1);
+        mettre32(b, 0, 512);
+        n = 16 + 512;
+        break;
+    }
     case 0x700A0:                                           /* IOCTL_DISK_GET_DRIVE_GEOMETRY_EX */
         mettre64(b, 0, taille / (255 * 63 * 512));
         mettre32(b, 8, 12);
@@ -247,6 +298,14 @@ BOOL GetVolumePathNamesForVolumeNameW(const WCHAR *volume, WCHAR *chemins, int t
 {
     int n, p;
     if (!nom_volume(volume, &n, &p)) return echec(123);
+    if (n == 0 && p == systeme())
+    {                                                       /* C:\, puis la fin de la liste */
+        if (taille < 5) return echec(234);
+        large("C:\\", chemins, 4);
+        chemins[4] = 0;
+        *retour = 5;
+        return 1;
+    }
     if (taille < 2) return echec(234);
     chemins[0] = chemins[1] = 0;                            /* pas de lettre */
     *retour = 2;

@@ -1,8 +1,11 @@
 /*
  * Disks in real mode, through DisquePhysique over the kernel32 stand-in: the list of disks and
- * volumes, the read-only surface test, and writing, which needs OuvrirEcriture first. The repair
- * of bad sectors runs on a simulated disk, as in demo mode.
+ * volumes, the read-only surface test, and writing, which needs OuvrirEcriture first and stops on
+ * a volume that another process holds unless forced. The repair of bad sectors runs on a simulated
+ * disk, as in demo mode.
  */
+using System.Diagnostics;
+
 namespace SecteurFacile.Tests;
 
 public class DisquesTests
@@ -15,8 +18,9 @@ public class DisquesTests
         Assert.Equal([0, 1], disques.Select(d => d.Numero));
         Assert.Equal(("PhysicalDrive0.img", "virtuel", Images.Taille, 512), (disques[0].Modele, disques[0].Bus, disques[0].Taille, disques[0].Secteur));
         Assert.NotEqual(disques[0].Serie, disques[1].Serie);
+        Assert.Equal([true, false], disques.Select(d => d.Systeme));
         var v = Assert.Single(Volumes.Lister());
-        Assert.Equal((0, Images.Debut, Images.Partition, "NTFS", true, ""), (v.Disque, v.Debut, v.Longueur, v.Fs, v.Lisible, v.Lettre));
+        Assert.Equal((0, Images.Debut, Images.Partition, "NTFS", true, "C:", true), (v.Disque, v.Debut, v.Longueur, v.Fs, v.Lisible, v.Lettre, v.Systeme));
     }
 
     [Fact]
@@ -31,7 +35,7 @@ public class DisquesTests
     }
 
     [Fact]
-    public void UnDisqueSEcritApresOuvrirEcritureSeulement()
+    public void UnDisqueSEcritApresOuvrirEcritureSeulementEtSonLecteurOccupeSeForce()
     {
         _ = Images.Dossier;
         // Disk 0 carries a volume, which is locked first; sector 16 lies before it, out of its way.
@@ -40,6 +44,20 @@ public class DisquesTests
         Assert.Throws<InvalidOperationException>(() => d.Ecrire(8192, donnees));
         d.OuvrirEcriture();
         Assert.Equal(1, d.EssaisDeVerrou);
+        d.FermerEcriture();
+        // Another process holds a lock on a few bytes of the volume, as a program with a file open.
+        var autre = Process.Start(new ProcessStartInfo("python3", ["-c",
+            "import fcntl, sys; f = open(sys.argv[1], 'r+b'); fcntl.lockf(f, fcntl.LOCK_EX, 4096, int(sys.argv[2])); print(1, flush=True); sys.stdin.read()",
+            Images.Disque0, (Images.Debut + (1 << 20)).ToString()]) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        autre.StandardOutput.ReadLine();
+        var occupe = Assert.Throws<LecteurOccupe>(d.OuvrirEcriture);
+        Assert.Contains("C:", occupe.Message);
+        Assert.Throws<InvalidOperationException>(() => d.Ecrire(8192, donnees));
+        d.Forcer = true;
+        d.OuvrirEcriture();
+        autre.StandardInput.Close();
+        autre.WaitForExit();
+        Assert.Equal(10, d.EssaisDeVerrou);
         d.Ecrire(8192, donnees);
         d.FermerEcriture();
         var lu = new byte[4096];

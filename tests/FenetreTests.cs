@@ -1,6 +1,7 @@
 /*
- * The main window in demo mode, headless: the choice of a disk reaching every page, the automatic
- * repair given at the start, stopping a job, and closing the window during one.
+ * The main window in demo mode, headless: the choice of a disk reaching every page, each demo disk
+ * holding bytes, the automatic repair given at the start touching no other disk, stopping a job,
+ * and closing the window during one.
  */
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -41,16 +42,26 @@ public class FenetreTests
         f.GetLogicalDescendants().OfType<ListBox>().First().SelectedItem = d;
         Control[] pages = [f.Sante, f.Secteurs, f.Sauvetage, f.Fichiers, f.Recup];
         Assert.All(pages, p => Assert.Contains(p.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains(d.Titre) == true));
+        Assert.All(f.Disques, x => Assert.True(f.Ouvrir(x).Longueur > 0));
     }
 
     [AvaloniaFact]
-    public async Task LaReparationAutomatiqueTraiteLeDisqueDeCeNumeroDeSerie()
+    public async Task LaReparationAutomatiqueDuDemarrageNeTraiteQueSonDisque()
     {
-        var f = await Ouvrir();
-        var disque = (FauxDisque)f.Ouvrir(f.Disques[1]);
-        Assert.NotEmpty(disque.Durs);
-        await f.ReparerAuto(1, " s1 ");
-        Assert.Empty(disque.Durs);
+        Program.Arguments = ["--demo", "--reparer", "2", "--serie", " s2 "];
+        var f = new Fenetre();
+        f.Show();
+        for (int i = 0; i < 100 && !f.Occupe; i++) await Task.Delay(50);
+        for (int i = 0; i < 600 && f.Occupe; i++) await Task.Delay(50);
+        // The demo start would follow within 300 ms and repair disk 1.
+        await Task.Delay(1000);
+        Assert.False(f.Occupe);
+        Assert.Equal(2, f.Choisi?.Numero);
+        var autre = (FauxDisque)f.Ouvrir(f.Disques[1]);
+        Assert.Equal(0, autre.Lectures);
+        Assert.NotEmpty(autre.Durs);
+        var disque = (FauxDisque)f.Ouvrir(f.Disques[2]);
+        Assert.True(disque.Lectures > 0);
         Assert.False(disque.EnEcriture);
     }
 

@@ -1,8 +1,9 @@
 /*
  * File recovery in the Récupération tab's order of calls: an image opened as a source, its
  * partition table read, the NTFS volume analysed (quick and deep) through a Tranche, the ticked
- * files copied; the lost partition found again once the MBR is wiped; files found by signature;
- * and the rules of the copy and of the partition tables.
+ * files copied; on a whole disk whose partition ends at its last sector, the partition taken from
+ * the table, then found again once the MBR is wiped, and a file that fails to copy; files found by
+ * signature; and the rules of the copy and of the partition tables.
  */
 using System.Buffers.Binary;
 using System.Text;
@@ -41,16 +42,31 @@ public class RecuperationTests
     }
 
     [Fact]
-    public void LaPartitionPerdueSeRetrouveSansLaTable()
+    public void LeDisqueEntierDonneSaPartitionParLaTablePuisSansElle()
     {
+        // Cut after the partition, the disk ends with the volume's backup boot sector.
         string copie = Images.Copie();
-        using (var f = File.OpenWrite(copie)) f.Write(new byte[512]);
-        using var image = new ImageDisque(copie, false);
-        Assert.Empty(Partitions.Lire(image));
-        var p = Assert.Single(Partitions.ChercherNtfs(image, null, CancellationToken.None));
-        Assert.Equal((Images.Debut, Images.Partition), (p.Debut, p.Longueur));
-        var ntfs = Ntfs.Ouvrir(new Tranche(image, p.Debut, p.Longueur, p.Nom))!;
-        Assert.Contains(ntfs.Analyser(false, CancellationToken.None), x => x.Chemin == Supprime);
+        using (var f = File.OpenWrite(copie)) f.SetLength(Images.Debut + Images.Partition);
+        foreach (bool sansTable in new[] { false, true })
+        {
+            if (sansTable) using (var f = File.OpenWrite(copie)) f.Write(new byte[512]);
+            using var image = new ImageDisque(copie, false);
+            // PageRecuperation on a whole disk: the disk itself, then its table, then the search.
+            Assert.Null(Ntfs.Ouvrir(image));
+            var p = Assert.Single(sansTable ? Partitions.ChercherNtfs(image, null, CancellationToken.None) : Partitions.Lire(image));
+            Assert.Equal((Images.Debut, Images.Partition), (p.Debut, p.Longueur));
+            var tranche = new Tranche(image, p.Debut, p.Longueur, p.Nom);
+            var ntfs = Ntfs.Ouvrir(tranche)!;
+            var supprime = Assert.Single(ntfs.Analyser(sansTable, CancellationToken.None), x => x.Chemin == Supprime);
+            var illisible = new Fichier { Nom = "illisible.txt", Fiche = 0 };
+            string dossier = Dossier();
+            var r = new Recuperation();
+            r.Copier(tranche, ntfs, [supprime, illisible], dossier, CancellationToken.None);
+            Assert.Equal((1, 1), (r.Faits, r.Echecs));
+            Assert.StartsWith("ÉCHEC", Assert.Single(r.Rapport));
+            Assert.False(File.Exists(Path.Combine(dossier, "illisible.txt")));
+            Assert.Equal(Images.Supprime, File.ReadAllBytes(Path.Combine(dossier, "Photos", "Été 2024", "supprimé.jpg")));
+        }
     }
 
     /// <summary>A PNG, a WAV and a PDF, laid on sector boundaries of an otherwise empty image.</summary>

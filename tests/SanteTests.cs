@@ -1,6 +1,6 @@
 /*
  * The health report: the verdicts drawn from made tables, as the program's self-test builds
- * them, and a disk that gives no report.
+ * them, a disk that gives no report, and one whose tables the kernel32 stand-in hands on.
  */
 namespace SecteurFacile.Tests;
 
@@ -32,11 +32,19 @@ public class SanteTests
     }
 
     [Fact]
-    public void UnDisqueSansCarnetDonneSaRaison()
+    public void UnDisqueDonneSonCarnetOuSaRaison()
     {
         _ = Images.Dossier;
         var b = Sante.Lire(Disques.Lister()[0].Chemin);
         Assert.False(b.Disponible);
         Assert.Contains("carnet de santé", b.Raison);
+
+        var (valeurs, seuils) = Essais.DonnéesSmart((5, 100, 10, 0), (9, 90, 0, 4321), (194, 60, 0, 41), (197, 100, 0, 3));
+        string smart = Path.Combine(Images.Dossier, "PhysicalDrive1.smart");
+        File.WriteAllBytes(smart, [.. valeurs, .. seuils]);
+        try { b = Sante.Lire(Disques.Lister()[1].Chemin); }
+        finally { File.Delete(smart); }
+        Assert.Equal((true, "À surveiller", 41, 4321L, 3L), (b.Disponible, b.Verdict, b.Temperature, b.Heures, b.EnAttente));
+        Assert.Equal([(5, 10), (9, 0), (194, 0), (197, 0)], b.Attributs.Select(a => (a.Id, a.Seuil)));
     }
 }

@@ -1,6 +1,7 @@
 /*
- * The file-system tab's jobs: chkdsk through its stand-in and what its exit code means, and the
- * NTFS boot sector probed and restored from its backup on a made disk.
+ * The file-system tab's jobs: chkdsk through its stand-in and what its exit code means, the repair
+ * of the Windows volume at the next start through the fsutil stand-in, and the NTFS boot sector
+ * probed and restored from its backup on a made disk.
  */
 namespace SecteurFacile.Tests;
 
@@ -14,11 +15,21 @@ public class SystemeFichiersTests
         var lignes = new List<(string Texte, bool Provisoire)>();
         int code = SystemeFichiers.Chkdsk(v, SystemeFichiers.Mode.Reparer, (l, p) => lignes.Add((l, p)));
         Assert.Equal(0, code);
-        Assert.Contains(($@"Volume : {v.Guid}\", false), lignes);
+        Assert.Contains(("Volume : C:", false), lignes);
         Assert.Contains(("Options : /f /x", false), lignes);
         Assert.Equal(4, lignes.Count(l => l.Provisoire && l.Texte.StartsWith("Étape 1")));
         Assert.Contains(("Windows a analysé le système de fichiers sans trouver de problème.", false), lignes);
         Assert.Equal("Aucun problème trouvé : le système de fichiers est en bon état.", SystemeFichiers.Expliquer(code, SystemeFichiers.Mode.Reparer));
+    }
+
+    [Fact]
+    public void LaReparationAuDemarrageSeDemandePourLeLecteurDeWindows()
+    {
+        _ = Images.Dossier;
+        var v = Volumes.Lister().Single(x => x.Systeme);
+        var lignes = new List<string>();
+        Assert.Equal(0, SystemeFichiers.AuDemarrage(v, (l, _) => lignes.Add(l), CancellationToken.None));
+        Assert.Equal("Le volume C: est marqué : il sera vérifié et réparé au prochain démarrage.", Assert.Single(lignes));
     }
 
     [Theory]
