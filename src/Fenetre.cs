@@ -232,8 +232,8 @@ public sealed class Fenetre : Window
         if (!Program.Demo) return SecteurFacile.Disques.Ouvrir(d);
         if (!disquesDemo.TryGetValue(d.Numero, out var f))
         {
-            // In memory: a larger disk (disk 0) gets as many bytes as the smallest demo disk.
-            f = new FauxDisque((int)Math.Min(d.Taille, 268435456L), d.Numero);
+            // In memory: a disk too large for it (disk 0) gets as many bytes as the smallest one.
+            f = new FauxDisque(d.Taille > int.MaxValue ? 268435456 : (int)d.Taille, d.Numero);
             if (d.Numero == 1)
             {
                 // Fixed seed, so disk 1 gets the same damaged positions on every run.
