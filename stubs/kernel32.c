@@ -165,11 +165,11 @@ BOOL FlushFileBuffers(HANDLE h) { return fsync((int)h) == 0 ? 1 : echec(6); }
 static void mettre32(unsigned char *b, int o, uint32_t v) { memcpy(b + o, &v, 4); }
 static void mettre64(unsigned char *b, int o, long long v) { memcpy(b + o, &v, 8); }
 
-/* An open-file-description lock of this handle on its volume's range, or its release. */
-static int verrou(HANDLE h, Poignee *q, short type)
+/* An fcntl lock request of the given type over a volume's range of its image. */
+static struct flock plage(Poignee *q, short type)
 {
     struct flock l = { .l_type = type, .l_whence = SEEK_SET, .l_start = q->debut, .l_len = q->longueur };
-    return fcntl((int)h, F_OFD_SETLK, &l);
+    return l;
 }
 
 BOOL DeviceIoControl(HANDLE h, uint32_t code, void *entree, int tailleEntree, void *sortie, int tailleSortie, int *retour, void *ov)
@@ -185,16 +185,19 @@ BOOL DeviceIoControl(HANDLE h, uint32_t code, void *entree, int tailleEntree, vo
     long long taille = st.st_size - st.st_size % 512;
     switch (code)
     {
-    case 0x90018:                                           /* FSCTL_LOCK_VOLUME */
-        if (q->volume && verrou(h, q, F_WRLCK) != 0)
-        {                                                   /* refusé seulement pour le verrou d'un autre processus */
-            struct flock l = { .l_type = F_WRLCK, .l_whence = SEEK_SET, .l_start = q->debut, .l_len = q->longueur };
-            if (fcntl((int)h, F_OFD_GETLK, &l) == 0 && l.l_type != F_UNLCK && l.l_pid > 0) return echec(5);
-        }
+    case 0x90018:                                           /* FSCTL_LOCK_VOLUME : verrou de ce handle (OFD) */
+    {                                                       /* refusé seulement pour le verrou d'un autre processus */
+        struct flock l = plage(q, F_WRLCK);
+        if (q->volume && fcntl((int)h, F_OFD_SETLK, &l) != 0
+            && fcntl((int)h, F_OFD_GETLK, &l) == 0 && l.l_type != F_UNLCK && l.l_pid > 0) return echec(5);
         return 1;
+    }
     case 0x9001C:                                           /* FSCTL_UNLOCK_VOLUME */
-        if (q->volume) verrou(h, q, F_UNLCK);
+    {
+        struct flock l = plage(q, F_UNLCK);
+        if (q->volume) fcntl((int)h, F_OFD_SETLK, &l);
         return 1;
+    }
     case 0x90020: case 0x70140:                             /* démontage, relecture */
         return 1;
     case 0x7C088:                                           /* SMART_RCV_DRIVE_DATA : la table demandée du fichier .smart */
