@@ -190,7 +190,7 @@ public sealed class Fenetre : Window
         {
             Disques =
             [
-                new(0, "demo0", "Samsung SSD 990 PRO 2TB", "S0", "NVMe", false, 2147483648000L, 512, 4096, false, true),
+                new(0, "demo0", "Samsung SSD 990 PRO 2TB", "S0", "NVMe", false, 268435456L, 512, 4096, false, true),
                 new(1, "demo1", "ST4000DM004 (exemple abîmé)", "S1", "SATA", false, 268435456L, 512, 4096, true, false),
                 new(2, "demo2", "WD Elements (exemple neuf)", "S2", "USB", false, 335544320L, 512, 4096, true, false)
             ];
@@ -232,8 +232,7 @@ public sealed class Fenetre : Window
         if (!Program.Demo) return SecteurFacile.Disques.Ouvrir(d);
         if (!disquesDemo.TryGetValue(d.Numero, out var f))
         {
-            // In memory: a disk too large for it (disk 0) gets as many bytes as the smallest one.
-            f = new FauxDisque(d.Taille > int.MaxValue ? 268435456 : (int)d.Taille, d.Numero);
+            f = new FauxDisque((int)d.Taille, d.Numero);
             if (d.Numero == 1)
             {
                 // Fixed seed, so disk 1 gets the same damaged positions on every run.

@@ -42,7 +42,7 @@ public class FenetreTests
         f.GetLogicalDescendants().OfType<ListBox>().First().SelectedItem = d;
         Control[] pages = [f.Sante, f.Secteurs, f.Sauvetage, f.Fichiers, f.Recup];
         Assert.All(pages, p => Assert.Contains(p.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains(d.Titre) == true));
-        Assert.Equal([256L << 20, 256L << 20, 320L << 20], f.Disques.Select(x => f.Ouvrir(x).Longueur));
+        Assert.All(f.Disques, x => Assert.Equal(x.Taille, f.Ouvrir(x).Longueur));
     }
 
     [AvaloniaFact]
