@@ -1,7 +1,7 @@
 /*
  * The main window in demo mode, headless: the choice of a disk reaching every page, each demo disk
- * holding bytes, the automatic repair given at the start touching no other disk, stopping a job,
- * and closing the window during one.
+ * opening at its listed size, the automatic repair given at the start touching no other disk,
+ * stopping a job, and closing the window during one.
  */
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
