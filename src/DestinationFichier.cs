@@ -14,8 +14,14 @@ public sealed class DestinationFichier : IDestination {
         // Fichier creux : seuls les morceaux écrits prennent de la place sur le disque.
         Win.DeviceIoControl(f.SafeFileHandle, 0x000900c4, null, 0, null, 0, out int _, IntPtr.Zero);
         if (f.Length != taille) {
-            // Sur NTFS, ça crée un fichier creux en un instant.
-            f.SetLength(taille);
+            // Sur NTFS, ça crée un fichier creux en un instant. A size that the volume refuses
+            // closes the file again before the error goes on.
+            try {
+                f.SetLength(taille);
+            } catch {
+                f.Dispose();
+                throw;
+            }
         }
     }
 

@@ -759,6 +759,7 @@ public static class Essais
         if (codeCreation != 0 || !Directory.Exists(lettre + ":\\"))
         {
             verifier(false, "disque virtuel : création refusée par Windows — " + messages.Replace("\r\n", " | "));
+            Diskpart(dossier, $"select vdisk file=\"{fichier}\"", "detach vdisk");   // attaché avant l'échec du formatage ou de la lettre
             return;
         }
         try

@@ -75,9 +75,12 @@ public sealed class FauxDisque : IDisque
                     && Enumerable.Range(0, par).Any(k => Durs.Contains(g * par + k)))
                     throw new ErreurDisque(23, $"Vrai secteur {g} : écriture partielle refusée (essai)");
         }
+        // Every dead sector of the range is checked before any is healed, so a refused write
+        // changes nothing.
+        for (long s = pos / 512; s < (pos + d.Length) / 512; s++)
+            if (Morts.Contains(s)) throw new ErreurDisque(1117, $"Secteur {s} : écriture refusée (essai)");
         for (long s = pos / 512; s < (pos + d.Length) / 512; s++)
         {
-            if (Morts.Contains(s)) throw new ErreurDisque(1117, $"Secteur {s} : écriture refusée (essai)");
             Durs.Remove(s);   // un secteur récrit redevient sain
             Faibles.Remove(s);
         }

@@ -511,7 +511,7 @@ public sealed class Ntfs
 
             // Returning true lets the deep scan skip past the record. Only extension records with
             // data are remembered, by disk position.
-            if (baseNum != 0)                                      // fiche en extension : on retient sa place
+            if (baseRef != 0)                                      // fiche en extension : on retient sa place
             {
                 if (donnees)
                 {

@@ -82,13 +82,11 @@ public sealed class Sauvetage {
             }
         } finally {
             Phase = "";
-            try {
-                // Flushing and the forced save also run on cancellation or exception, so a later
-                // run can resume from the mapfile.
-                dest.Vider();
-            } catch {
-                // Le disque ou la clé a disparu avant la fin.
-            }
+            // Flushing and the forced save also run on cancellation or exception, so a later run
+            // can resume from the mapfile. A failed flush (the disk or key gone before the end)
+            // is thrown before that save, so the map keeps its last save and the window shows
+            // the error rather than a finished rescue.
+            dest.Vider();
             Enregistrer(forcer: true);
         }
 

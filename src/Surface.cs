@@ -204,8 +204,9 @@ public sealed class Surface
                     // of the block still shows on the map.
                     for (int i = Case(pos); i <= Case(pos + n - 1); i++) if (Carte[i] == default) Carte[i] = Etat.Bon; // rien dans cette case
                     // Illisible d'un coup mais lisible par morceaux : encore grave, le compteur l'indique
+                    // Such a block moves from the Mauvais count to the Faible one.
                     if (SecteursMauvais == avantSecteurs)
-                    { Noter(pos, n, Etat.Faible); if (lents.Count < 100_000) lents.Add(pos); Dire($"Bloc instable au secteur {pos / secteur:N0} : illisible d'un coup, lisible par morceaux."); }
+                    { Compte[(int)Etat.Mauvais]--; Noter(pos, n, Etat.Faible); if (lents.Count < 100_000) lents.Add(pos); Dire($"Bloc instable au secteur {pos / secteur:N0} : illisible d'un coup, lisible par morceaux."); }
                     else for (int i = avant; i < Mauvais.Count; i++) Dire(Mauvais[i].Longueur == 1 ? $"Secteur illisible : {Mauvais[i].Debut:N0}" : $"Secteurs illisibles : {Mauvais[i].Debut:N0} à {Mauvais[i].Debut + Mauvais[i].Longueur - 1:N0} ({Mauvais[i].Longueur})");
                 }
             }

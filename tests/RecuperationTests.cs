@@ -3,7 +3,8 @@
  * partition table read, the NTFS volume analysed (quick and deep) through a Tranche, the ticked
  * files copied; on a whole disk whose partition ends at its last sector, the partition taken from
  * the table, then found again once the MBR is wiped, and a file that fails to copy; files found by
- * signature; and the rules of the copy and of the partition tables.
+ * signature; a file table whose later runs stand in an extension record of record 0; and the rules
+ * of the copy and of the partition tables.
  */
 using System.Buffers.Binary;
 using System.Text;
@@ -67,6 +68,34 @@ public class RecuperationTests
             Assert.False(File.Exists(Path.Combine(dossier, "illisible.txt")));
             Assert.Equal(Images.Supprime, File.ReadAllBytes(Path.Combine(dossier, "Photos", "Été 2024", "supprimé.jpg")));
         }
+    }
+
+    [Fact]
+    public void UneTableMorceleeSeLitParLesFichesDExtensionDeLaFiche0()
+    {
+        // Record 0 keeps the table's first 6 clusters (records 0 to 23); free record 16 becomes its
+        // extension record, with the rest of the table from VCN 6, as on a fragmented table.
+        string copie = Images.Copie();
+        var v = File.ReadAllBytes(copie);
+        long grappeMft = BinaryPrimitives.ReadInt64LittleEndian(v.AsSpan((int)Images.Debut + 48));
+        int mft = (int)(Images.Debut + grappeMft * 4096), p = mft + BinaryPrimitives.ReadUInt16LittleEndian(v.AsSpan(mft + 20));
+        while (BinaryPrimitives.ReadUInt32LittleEndian(v.AsSpan(p)) != 0x80) p += BinaryPrimitives.ReadInt32LittleEndian(v.AsSpan(p + 4));
+        long derniere = BinaryPrimitives.ReadInt64LittleEndian(v.AsSpan(p + 24));
+        BinaryPrimitives.WriteInt64LittleEndian(v.AsSpan(p + 24), 5);
+        v[p + BinaryPrimitives.ReadUInt16LittleEndian(v.AsSpan(p + 32)) + 1] = 6;
+        var suite = Essais.NonResident(0, (grappeMft + 6, (int)derniere - 5));
+        BinaryPrimitives.WriteInt64LittleEndian(suite.AsSpan(16), 6);
+        BinaryPrimitives.WriteInt64LittleEndian(suite.AsSpan(24), derniere);
+        var fiche16 = v.AsSpan(mft + 16 * 1024, 1024);
+        suite.CopyTo(fiche16[56..]);
+        BinaryPrimitives.WriteUInt32LittleEndian(fiche16[(56 + suite.Length)..], 0xFFFFFFFF);
+        BinaryPrimitives.WriteUInt32LittleEndian(fiche16[24..], (uint)(64 + suite.Length));
+        BinaryPrimitives.WriteUInt64LittleEndian(fiche16[32..], 1UL << 48);
+        File.WriteAllBytes(copie, v);
+        using var image = new ImageDisque(copie, false);
+        var p0 = Assert.Single(Partitions.Lire(image));
+        var ntfs = Ntfs.Ouvrir(new Tranche(image, p0.Debut, p0.Longueur, p0.Nom))!;
+        Assert.Single(ntfs.Analyser(false, CancellationToken.None), x => x.Chemin == Plage);
     }
 
     /// <summary>A PNG, a WAV and a PDF, laid on sector boundaries of an otherwise empty image.</summary>

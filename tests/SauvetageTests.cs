@@ -1,6 +1,7 @@
 /*
  * The rescue in real mode, through DisquePhysique over the kernel32 stand-in: into an image file,
- * stopped part way and resumed from its map, and onto the other disk.
+ * stopped part way and resumed from its map, and onto the other disk; an image whose flush fails
+ * saves no map.
  */
 namespace SecteurFacile.Tests;
 
@@ -39,6 +40,24 @@ public class SauvetageTests
             fin = new Sauvetage().Lancer(source, dest, carte, reprise, CancellationToken.None);
         Assert.StartsWith("Sauvetage complet.", fin);
         Assert.True(File.ReadAllBytes(image).AsSpan().SequenceEqual(File.ReadAllBytes(Images.Disque0)));
+    }
+
+    /// <summary>A file whose flush fails, as when the disk that holds it is pulled out.</summary>
+    private sealed class ViderEchoue(IDestination dest) : IDestination
+    {
+        public void Ecrire(long pos, ReadOnlySpan<byte> donnees) => dest.Ecrire(pos, donnees);
+        public void Vider() => throw new IOException("disque retiré");
+        public void Dispose() => dest.Dispose();
+    }
+
+    [Fact]
+    public void UneImageQuiNeSeVidePasDonneUneErreurEtPasDeCarte()
+    {
+        string image = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sauvetage.img"), carte = image + ".map";
+        var source = new FauxDisque(4 << 20, 9);
+        using (var dest = new ViderEchoue(new DestinationFichier(image, source.Longueur)))
+            Assert.Throws<IOException>(() => new Sauvetage().Lancer(source, dest, carte, null, CancellationToken.None));
+        Assert.False(File.Exists(carte));
     }
 
     [Fact]
