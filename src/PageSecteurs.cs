@@ -194,10 +194,10 @@ sealed class PageSecteurs : UserControl
             reste = " · reste environ " +
                     Format.Duree(TimeSpan.FromSeconds((total - fait) / 1048576.0 / surface.VitesseMo));
         // An empty Phase shows only the elapsed time; otherwise the line gives the percentage, the
-        // current sector (Position divided by 512) and the speed.
+        // current sector (Position divided by the disk's sector size) and the speed.
         avancement.Text = surface.Phase == ""
             ? "Durée : " + Format.Duree(chrono.Elapsed)
-            : $"{surface.Phase} : {fait * 100.0 / total:0.0} % · secteur {Format.Nombre(surface.Position / 512)} · {surface.VitesseMo:0} Mo/s{reste} · depuis {Format.Duree(chrono.Elapsed)}";
+            : $"{surface.Phase} : {fait * 100.0 / total:0.0} % · secteur {Format.Nombre(surface.Position / (disque?.Secteur ?? 512))} · {surface.VitesseMo:0} Mo/s{reste} · depuis {Format.Duree(chrono.Elapsed)}";
     }
 
     /// <summary>
