@@ -136,7 +136,7 @@ internal sealed class PageSauvetage : UserControl
         long sauve = sauvetage.Carte.Octets('+'), mort = sauvetage.Carte.Octets('-'),
              abime = sauvetage.Carte.Octets('*') + sauvetage.Carte.Octets('/');
         chiffres.Text = $"Sauvé : {Format.Taille(sauve)} sur {Format.Taille(total)} ({Sauvetage.Pourcent(sauve, total)})   ·   " +
-                        $"Illisible : {Format.Nombre(mort / (disque?.Secteur ?? 512))} secteur(s)   ·   À reprendre : {Format.Taille(abime)}";
+                        $"Illisible : {Format.Nombre(mort / disque!.Secteur)} secteur(s)   ·   À reprendre : {Format.Taille(abime)}";
         var reste = "";
         // The estimate uses only untried bytes and shows only during "Copie rapide" above 0.5
         // Mo/s. For 10 GiB untried at 100 Mo/s, 10240 MiB / 100 = 102.4 s.

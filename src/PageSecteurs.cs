@@ -197,7 +197,7 @@ sealed class PageSecteurs : UserControl
         // current sector (Position divided by the disk's sector size) and the speed.
         avancement.Text = surface.Phase == ""
             ? "Durée : " + Format.Duree(chrono.Elapsed)
-            : $"{surface.Phase} : {fait * 100.0 / total:0.0} % · secteur {Format.Nombre(surface.Position / (disque?.Secteur ?? 512))} · {surface.VitesseMo:0} Mo/s{reste} · depuis {Format.Duree(chrono.Elapsed)}";
+            : $"{surface.Phase} : {fait * 100.0 / total:0.0} % · secteur {Format.Nombre(surface.Position / disque!.Secteur)} · {surface.VitesseMo:0} Mo/s{reste} · depuis {Format.Duree(chrono.Elapsed)}";
     }
 
     /// <summary>
