@@ -9,20 +9,12 @@
  * buttons, and awaits its closing. It then reports whether the confirming button was the one that
  * closed it.
  */
-using System;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
-using Avalonia.Threading;
 
 namespace SecteurFacile;
 

@@ -5,7 +5,6 @@
  */
 using Avalonia;
 using Avalonia.Media;
-using System;
 
 namespace SecteurFacile;
 

@@ -7,12 +7,7 @@
  * locked line buffer with a dirty flag, and Rafraichir, passed as the refresh callback, copies
  * that buffer into the output box.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Avalonia.Media;
 
 namespace SecteurFacile

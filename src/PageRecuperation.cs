@@ -8,7 +8,6 @@
  * through Recuperation.Copier into a folder that must be on another disk.
  */
 using System.Diagnostics;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;

@@ -8,9 +8,6 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace SecteurFacile;
 

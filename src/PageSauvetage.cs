@@ -7,15 +7,9 @@
  * then runs Sauvetage.Lancer inside f.Travailler, with Rafraichir as the callback that redraws the
  * bar and figures from the shared sauvetage and chrono.
  */
-using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media;
 using Avalonia.Platform.Storage;
 
 namespace SecteurFacile;

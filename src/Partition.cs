@@ -1,6 +1,3 @@
-using System;
-using System.Security.Cryptography;
-
 namespace SecteurFacile;
 
 /// <summary>Une partition sur le disque.</summary>

@@ -7,11 +7,7 @@
  * Fichier's range to a stream. Progres, Trouves and OctetsIllisibles are instance fields that
  * Analyser updates as it runs.
  */
-using System;
 using System.Buffers.Binary;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
 
 namespace SecteurFacile;
 

@@ -9,7 +9,6 @@
  */
 using System.Diagnostics;
 using System.Text;
-using SecteurFacile;
 
 namespace SecteurFacile;
 

@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
-using SecteurFacile;
 
 namespace SecteurFacile;
 
