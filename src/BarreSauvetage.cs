@@ -17,7 +17,7 @@ sealed class BarreSauvetage : Control
     /// </summary>
     public CarteSauvetage? Carte;
     public static readonly IBrush NonEssaye = Ui.B("#21344E"),
-        Sauve = Ui.B("#2FBF71"), EnCours = Ui.B("#E8D44D"), Mauvais = Ui.B("#E5484D");
+        Sauve = Ui.B("#2FBF71"), EnCours = Ui.Jaune, Mauvais = Ui.Rouge;
 
     public override void Render(DrawingContext g)
     {

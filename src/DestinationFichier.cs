@@ -12,7 +12,7 @@ public sealed class DestinationFichier : IDestination {
         f = new FileStream(chemin, FileMode.OpenOrCreate, FileAccess.ReadWrite,
             FileShare.Read, 1 << 20);
         // Fichier creux : seuls les morceaux écrits prennent de la place sur le disque.
-        Win.DeviceIoControl(f.SafeFileHandle, 0x000900c4, null, 0, null, 0, out int _, IntPtr.Zero);
+        Win.DeviceIoControl(f.SafeFileHandle, Win.FSCTL_SET_SPARSE, null, 0, null, 0, out int _, IntPtr.Zero);
         if (f.Length != taille) {
             // Sur NTFS, ça crée un fichier creux en un instant. A size that the volume refuses
             // closes the file again before the error goes on.

@@ -56,7 +56,7 @@ public static class Volumes
     /// <summary>Fait écrire sur le disque ce que Windows garde encore en mémoire pour ce volume.</summary>
     public static void Vider(Volume v)
     {
-        using var h = Win.Ouvrir(v.Chemin, 0xC0000000, 0);   // lecture et écriture, sans partage
+        using var h = Win.Ouvrir(v.Chemin, Win.GENERIC_READ | Win.GENERIC_WRITE, 0);   // sans FILE_FLAG_NO_BUFFERING
         if (!h.IsInvalid) Win.FlushFileBuffers(h);
     }
 

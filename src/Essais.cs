@@ -544,7 +544,7 @@ public static class Essais
                 places.Add((Path.GetExtension(f)[1..], 0, File.ReadAllBytes(f)));
             }
         }
-        var d = new FauxDisque((int)((places.Sum(f => f.Contenu.Length) + (places.Count + 4) * 300_000) / 512 * 512), 21);
+        var d = new FauxDisque((places.Sum(f => f.Contenu.Length) + (places.Count + 4) * 300_000) / 512 * 512, 21);
         for (var i = 0; i < d.Donnees.Length; i += 512) { d.Donnees[i] = 0; d.Donnees[i + 4] = 0; }
         var attendu = new List<(string Type, long Position, byte[] Contenu)>();
 

@@ -337,7 +337,6 @@ public sealed class Ntfs
             // chemins caches each folder's path for the rest of the list.
             f.Dossier = CheminDossier(f.Parent, f.SeqParent, chemins, 0);
         }
-        sortie.RemoveAll(f => f is null);
         Progres = 1;
         return sortie;
     }

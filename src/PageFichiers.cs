@@ -37,7 +37,6 @@ namespace SecteurFacile
         /// sale means the buffer changed since the last Rafraichir.
         /// </summary>
         bool derniereProvisoire, sale;
-        InfoDisque? disque;
 
         public PageFichiers(Fenetre f)
         {
@@ -87,7 +86,6 @@ namespace SecteurFacile
         /// <summary>Montre les lecteurs du disque choisi.</summary>
         public void Disque(InfoDisque? d)
         {
-            disque = d;
             titre.Text = d == null ? "Aucun disque choisi" : "Lecteurs de " + d.Titre;
             // Only volumes on this disk above 64 MiB (67,108,864 bytes) are kept, so a 16 MiB
             // partition on the same disk is left out.

@@ -82,13 +82,11 @@ internal sealed class PageRecuperation : UserControl
     /// </summary>
     private IDisque? ouvert, tranche;
     private Ntfs? ntfs;
-    private Signatures? signatures;
     /// <summary>
     /// This is -1 before any analysis, -2 for an image, and otherwise the disk number. Recuperer
     /// refuses a same-disk folder only when the value is 0 or more.
     /// </summary>
     private int disqueSource = -1;
-    private Recuperation? copie;
     private readonly Stopwatch chrono = new();
     /// <summary>
     /// The lost-partition search writes this from the worker thread, and the progress callback of
@@ -224,7 +222,6 @@ internal sealed class PageRecuperation : UserControl
         try { ouvert?.Dispose(); } catch { }
         ouvert = tranche = null;
         ntfs = null;
-        signatures = null;
     }
 
     private async Task Analyser()
@@ -257,7 +254,7 @@ internal sealed class PageRecuperation : UserControl
             tranche = s.Partition == null ? ouvert : new Tranche(ouvert, s.Partition.Debut, s.Partition.Longueur, s.Partition.Nom);
             if (m == 2)                             // par signatures
             {
-                signatures = sig = new Signatures();
+                sig = new Signatures();
                 var trouves = sig.Analyser(tranche, ct);
                 ct.ThrowIfCancellationRequested();
                 // Results are sorted by folder, then by name, both ignoring case.
@@ -421,7 +418,7 @@ internal sealed class PageRecuperation : UserControl
             return;
         }
 
-        var r = copie = new Recuperation();
+        var r = new Recuperation();
         chrono.Restart();
         string? fait = await f.Travailler("Récupération de " + Format.Nombre(choisis.Count) + " fichier(s)…", ct =>
         {

@@ -110,7 +110,7 @@ sealed class PageSante : UserControl
             MinWidth = 150,
             Child = new TextBlock { Text = b.Disponible ? b.Verdict : "Inconnu",
                                     FontSize = 20, FontWeight = FontWeight.Bold,
-                                    Foreground = Ui.B("#0C192B"),
+                                    Foreground = Ui.Creux,
                                     HorizontalAlignment = HorizontalAlignment.Center },
         };
 

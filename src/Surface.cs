@@ -116,7 +116,7 @@ public sealed class Surface
     {
         Compte[(int)e]++;
         int a = Case(pos), b = Case(pos + n - 1);
-        for (int i = a; i <= b; i++) if ((byte)Carte[i] < (byte)e) Carte[i] = e;
+        for (int i = a; i <= b; i++) if (Carte[i] < e) Carte[i] = e;
     }
 
     public string Lancer(IDisque d, OptionsSurface o, CancellationToken ct)
