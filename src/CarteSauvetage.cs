@@ -47,15 +47,15 @@ public sealed class CarteSauvetage {
             // i is the zone that contains pos; the new range can only overlap that zone and the
             // zones after it.
             int i = Trouver(pos);
-            var nvelles = new List<(long, long, char)>();
+            var nouvelles = new List<(long, long, char)>();
             int premier = i;
             // If that zone starts before pos, its head keeps its old state as a separate zone.
             // Example: zone (0,100,'?') marked at pos 40 with len 20 gives (0,40,'?'),
             // (40,20,new), (60,40,'?').
             if (zones[i].pos < pos) {
-                nvelles.Add((zones[i].pos, pos - zones[i].pos, zones[i].etat));
+                nouvelles.Add((zones[i].pos, pos - zones[i].pos, zones[i].etat));
             }
-            nvelles.Add((pos, fin - pos, etat));
+            nouvelles.Add((pos, fin - pos, etat));
             // Les zones entièrement recouvertes disparaissent.
             while (i < zones.Count && zones[i].pos + zones[i].len <= fin) {
                 i++;
@@ -64,16 +64,16 @@ public sealed class CarteSauvetage {
             // and the zone is removed along with the covered ones.
             if (i < zones.Count && zones[i].pos < fin) {
                 var d = zones[i];
-                nvelles.Add((fin, d.pos + d.len - fin, d.etat));
+                nouvelles.Add((fin, d.pos + d.len - fin, d.etat));
                 i++;
             }
             // Zones premier..i-1 are replaced by the rebuilt pieces, which cover exactly the same
             // bytes, so the list stays contiguous and sorted.
             zones.RemoveRange(premier, i - premier);
-            zones.InsertRange(premier, nvelles);
+            zones.InsertRange(premier, nouvelles);
             // Fusion des zones voisines de même état.
             int du = Math.Max(0, premier - 1);
-            int au = Math.Min(zones.Count - 1, premier + nvelles.Count);
+            int au = Math.Min(zones.Count - 1, premier + nouvelles.Count);
             for (int k = au; k > du; k--) {
                 if (zones[k].etat == zones[k - 1].etat) {
                     zones[k - 1] = (zones[k - 1].pos, zones[k - 1].len + zones[k].len, zones[k].etat);

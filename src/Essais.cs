@@ -121,9 +121,9 @@ public static class Essais
             var ok = s.Remplaces == 24 && s.Irreparables == 0 && d.Durs.Count == 0;
             for (var i = 0; i < d.Donnees.Length / 512 && ok; i++)
             {
-                var gate = i is >= 9000 and < 9016 || i is >= 4096 and < 4104;
+                var gâté = i is >= 9000 and < 9016 || i is >= 4096 and < 4104;
                 var donnees = d.Donnees.AsSpan(i * 512, 512);
-                ok = gate ? donnees.IndexOfAnyExcept((byte)0) < 0 : donnees.SequenceEqual(avant.AsSpan(i * 512, 512));
+                ok = gâté ? donnees.IndexOfAnyExcept((byte)0) < 0 : donnees.SequenceEqual(avant.AsSpan(i * 512, 512));
             }
             verifier(ok && s.Mauvais.SequenceEqual(new (long, int)[] { (4096, 8), (9000, 16) }),
                 $"disque à vrais secteurs de 4096 octets : {bilan} ({d.Lectures - lu} lectures)");
@@ -287,20 +287,20 @@ public static class Essais
     /// <summary>De la fausse mesure du disque, à la place de celle que Windows fabriquerait à partir des bytes de retour.</summary>
     internal static (byte[] valeurs, byte[] seuils) DonnéesSmart(params (int id, int valeur, int seuil, long brut)[] attributs)
     {
-        var data = new byte[512];
-        var thresh = new byte[512];
+        var valeurs = new byte[512];
+        var seuils = new byte[512];
         for (var i = 0; i < attributs.Length; i++)
         {
             var d = 2 + i * 12;
-            data[d] = (byte)attributs[i].id;
-            data[d + 1] = 0x33; // les drapeaux d'un vrai attribut
-            data[d + 3] = (byte)attributs[i].valeur;
-            data[d + 4] = (byte)attributs[i].valeur;
-            for (var k = 0; k < 6; k++) { data[d + 5 + k] = (byte)(attributs[i].brut >> (8 * k)); }
-            thresh[d] = (byte)attributs[i].id;
-            thresh[d + 1] = (byte)attributs[i].seuil;
+            valeurs[d] = (byte)attributs[i].id;
+            valeurs[d + 1] = 0x33; // les drapeaux d'un vrai attribut
+            valeurs[d + 3] = (byte)attributs[i].valeur;
+            valeurs[d + 4] = (byte)attributs[i].valeur;
+            for (var k = 0; k < 6; k++) { valeurs[d + 5 + k] = (byte)(attributs[i].brut >> (8 * k)); }
+            seuils[d] = (byte)attributs[i].id;
+            seuils[d + 1] = (byte)attributs[i].seuil;
         }
-        return (data, thresh);
+        return (valeurs, seuils);
     }
 
     /// <summary>La compression NTFS : l'algorithme LZNT1 de Windows, décompressé par le nôtre.</summary>
@@ -807,14 +807,14 @@ public static class Essais
                     contenus[m] = contenus[m].Concat(d).ToArray();
                 }
             }
-            var bon = Path.Combine(dossier, "disque-virtuel.img");
-            var av = Path.Combine(dossier, "disque-virtuel-avant.img");
-            var sanstrim = Path.Combine(dossier, "disque-virtuel-sans-trim.img");
-            foreach (var x in new[] { bon, av, sanstrim }) { File.Delete(x); File.Delete(x + ".map"); }
+            var imageApres = Path.Combine(dossier, "disque-virtuel.img");
+            var imageAvant = Path.Combine(dossier, "disque-virtuel-avant.img");
+            var imageSansTrim = Path.Combine(dossier, "disque-virtuel-sans-trim.img");
+            foreach (var x in new[] { imageApres, imageAvant, imageSansTrim }) { File.Delete(x); File.Delete(x + ".map"); }
             var v = Volumes.Lister().FirstOrDefault(x => x.Lettre.StartsWith(lettre));
             var disque = v is null ? null : Disques.Lister().FirstOrDefault(x => x.Numero == v.Disque);
             if (disque is null) { verifier(false, "disque virtuel pas retrouvé dans la liste des disques"); return; }
-            void Visée(string fichier, string quoi)
+            void SauverEnImage(string fichier, string quoi)
             {
                 Volumes.Vider(v!);
                 using var d = Disques.Ouvrir(disque);
@@ -823,20 +823,20 @@ public static class Essais
                 verifier(rapport.StartsWith("Sauvetage complet"), $"sauvetage du disque virtuel vers une image ({quoi}) : {rapport}");
             }
             // Avant les suppressions : une image du disque tel qu'il a été rempli
-            Visée(av, "avant les suppressions");
+            SauverEnImage(imageAvant, "avant les suppressions");
             // Quelques fichiers de chaque sorte sont supprimés, et un dossier avec eux
-            var peuplés = new[] { @"moyen.bin", @"Photos\Été 2024\montagne.jpg", @"Documents\lettre à supprimer.docx",
+            var supprimés = new[] { @"moyen.bin", @"Photos\Été 2024\montagne.jpg", @"Documents\lettre à supprimer.docx",
                 @"Documents\Vieux\archive.zip", @"Documents\compressé supprimé.txt", @"Morcelé\b.bin" };
-            foreach (var x in peuplés) { File.Delete(racine + x); }
+            foreach (var x in supprimés) { File.Delete(racine + x); }
             Directory.Delete(racine + @"Documents\Vieux");
-            Visée(bon, "avec les suppressions");
+            SauverEnImage(imageApres, "avec les suppressions");
 
             // Le TRIM du disque virtuel : les blocs de 4 Ko libérés ne gardent plus leur contenu.
             // Une image « sans TRIM » reprend, pour ces blocs, le contenu d'avant les suppressions.
             long vidés = 0;
-            using (var a = File.OpenRead(av))
-            using (var b = File.OpenRead(bon))
-            using (var c = File.Create(sanstrim))
+            using (var a = File.OpenRead(imageAvant))
+            using (var b = File.OpenRead(imageApres))
+            using (var c = File.Create(imageSansTrim))
             {
                 var d1 = new byte[4096];
                 var d2 = new byte[4096];
@@ -865,18 +865,18 @@ public static class Essais
                     var surface = new Surface();
                     var b = surface.Lancer(d, new OptionsSurface(), CancellationToken.None);
                     verifier(surface.SecteursMauvais == 0 && surface.Position == d.Longueur, $"test de surface du disque virtuel ({Format.Taille(d.Longueur)}) : {b}");
-                    var cinq = new byte[d.TailleSecteur];
+                    var secteur = new byte[d.TailleSecteur];
                     var a = v.Debut + 100 * 1024 * 1024;
-                    d.Lire(a, cinq);
+                    d.Lire(a, secteur);
                     var ferme = false;
                     try { d.OuvrirEcriture(); }
                     catch (LecteurOccupe) { ferme = true; d.Forcer = true; d.OuvrirEcriture(); }   // de force, comme pour chkdsk /x
-                    try { d.Ecrire(a, cinq); }
+                    try { d.Ecrire(a, secteur); }
                     finally { d.FermerEcriture(); }
                     d.Forcer = false;
-                    var relu = new byte[cinq.Length];
+                    var relu = new byte[secteur.Length];
                     d.Lire(a, relu);
-                    verifier(relu.AsSpan().SequenceEqual(cinq), $"écriture d'un secteur sur un vrai disque (lecteur verrouillé après {d.EssaisDeVerrou} essai(s){(ferme ? ", de force" : "")}, démonté, puis rendu à Windows)");
+                    verifier(relu.AsSpan().SequenceEqual(secteur), $"écriture d'un secteur sur un vrai disque (lecteur verrouillé après {d.EssaisDeVerrou} essai(s){(ferme ? ", de force" : "")}, démonté, puis rendu à Windows)");
                 }
                 // Un fichier ouvert par Windows tient le volume, et l'écriture de force passe quand même
                 using (File.OpenRead(racine + "note.txt"))
@@ -909,7 +909,7 @@ public static class Essais
                     var sansTrim = source.Contains("sans TRIM");
                     var bonnes = 0;
                     var repris = 0;
-                    IDisque d = source == "lecteur" ? Disques.Ouvrir(v) : new ImageDisque(sansTrim ? sanstrim : bon, false);
+                    IDisque d = source == "lecteur" ? Disques.Ouvrir(v) : new ImageDisque(sansTrim ? imageSansTrim : imageApres, false);
                     try
                     {
                         IDisque dd = d;
@@ -925,7 +925,7 @@ public static class Essais
                         var pasBons = new List<string>();
                         foreach (var (chemin, attendu) in contenus)
                         {
-                            var supprime = peuplés.Contains(chemin);
+                            var supprime = supprimés.Contains(chemin);
                             var f = fichiers.FirstOrDefault(x => x.Chemin == chemin && x.Supprime == supprime)
                                     ?? fichiers.FirstOrDefault(x => x.Nom == Path.GetFileName(chemin) && x.Supprime == supprime);
                             if (f is null && supprime && !sansTrim) { repris++; continue; }
@@ -941,7 +941,7 @@ public static class Essais
                             if (Sha(sortie.ToArray()) != Sha(attendu)) { pasBons.Add($"contenu différent : {chemin} ({sortie.Length} octets, état {f.Etat})"); }
                         }
                         verifier(pasBons.Count == 0,
-                            $"vrai NTFS, {source} : {contenus.Count} fichiers (dont {peuplés.Length} supprimés, 2 compressés, 3 morcelés) retrouvés à l'identique sur {fichiers.Count} listés"
+                            $"vrai NTFS, {source} : {contenus.Count} fichiers (dont {supprimés.Length} supprimés, 2 compressés, 3 morcelés) retrouvés à l'identique sur {fichiers.Count} listés"
                             + (bonnes + repris > 0 ? $" (sauf {bonnes} vidé(s) par le TRIM et {repris} dont la fiche a été reprise)" : "")
                             + (pasBons.Count > 0 ? " — " + string.Join(" ; ", pasBons) : ""));
                         if (source == "image" && vidés > 0)
@@ -1005,18 +1005,18 @@ public static class Essais
     internal static byte[] NonResident(long taille, params (long Position, int Longueur)[] morceaux)
     {
         var liste = new List<byte>();
-        long base_ = 0;
+        long précédente = 0;
         foreach (var (position, longueur) in morceaux)
         {
-            var écart = position - base_;
-            base_ = position;
+            var écart = position - précédente;
+            précédente = position;
             liste.AddRange([0x22, (byte)longueur, (byte)(longueur >> 8), (byte)écart, (byte)(écart >> 8)]);
         }
         liste.Add(0);
-        var taille2 = (64 + liste.Count + 7) / 8 * 8;
-        var a = new byte[taille2];
+        var tailleAttribut = (64 + liste.Count + 7) / 8 * 8;
+        var a = new byte[tailleAttribut];
         BinaryPrimitives.WriteUInt32LittleEndian(a, 0x80);
-        BinaryPrimitives.WriteUInt32LittleEndian(a.AsSpan(4), (uint)taille2);
+        BinaryPrimitives.WriteUInt32LittleEndian(a.AsSpan(4), (uint)tailleAttribut);
         a[8] = 1;
         BinaryPrimitives.WriteInt64LittleEndian(a.AsSpan(24), morceaux.Sum(m => m.Longueur) - 1);
         BinaryPrimitives.WriteUInt16LittleEndian(a.AsSpan(32), 64);

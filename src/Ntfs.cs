@@ -549,14 +549,14 @@ public sealed class Ntfs
                      : !utilise && grappesVues > 0 && grappesOccupees > 0 ? (grappesOccupees == grappesVues ? "Écrasé" : "Écrasé en partie")
                      : compresse ? "Bon (compressé)" : "Bon"
             };
-            if (vus.TryGetValue(numero, out int pos_))             // deux copies d'un même fichier : la plus récente
+            if (vus.TryGetValue(numero, out int indice))           // deux copies d'un même fichier : la plus récente
             {
-                var ancien = fichiers[pos_];
+                var ancien = fichiers[indice];
                 if (ancien.Nom == nom && ancien.Parent == parent)
                 {
                     // The higher Journal value from offset 8 wins; a tie keeps the copy already
                     // listed.
-                    if (fichier.Journal > ancien.Journal) fichiers[pos_] = fichier;
+                    if (fichier.Journal > ancien.Journal) fichiers[indice] = fichier;
                     return true;                           // même fichier : effacé puis renommé, la plus récente reste
                 }
                 // The same number with another name or parent is listed separately, and vus keeps
@@ -619,7 +619,7 @@ public sealed class Ntfs
         int unite = 0;
         // Keeps only the unnamed $DATA stream from the record and its extensions: a resident value
         // is copied whole, and non-resident pieces add their runs.
-        void explor(byte[] fiche) => Attributs(fiche, (type, nomme, a) =>
+        void explorer(byte[] fiche) => Attributs(fiche, (type, nomme, a) =>
         {
             if (type != 0x80 || nomme) return;                     // le flux de données, pas $I30
             if (a[8] == 0) { resident = Contenu(a).ToArray(); return; }
@@ -634,12 +634,12 @@ public sealed class Ntfs
             }
             morceaux.AddRange(Morceaux(a));
         });
-        explor(f);
+        explorer(f);
         if (extensions.TryGetValue(fichier.Numero, out var ext))
         {
             byte[] e = new byte[TailleFiche];
             foreach (long pos in ext)
-                if (Lecture.Tolerante(d, pos, e, ct) <= 0 && e.AsSpan(0, 4).SequenceEqual("FILE"u8)) { Corriger(e); explor(e); }
+                if (Lecture.Tolerante(d, pos, e, ct) <= 0 && e.AsSpan(0, 4).SequenceEqual("FILE"u8)) { Corriger(e); explorer(e); }
         }
         if (resident is not null && morceaux.Count == 0)
         {
@@ -663,8 +663,9 @@ public sealed class Ntfs
     /// <summary>Fichier non compressé : les grappes dans l'ordre.</summary>
     private long ExtraireSimple(List<(long vcn, long lcn, long n)> morceaux, long taille, long initialise, Stream sortie, CancellationToken ct)
     {
-        // lus sums the unreadable bytes reported and is returned; ecrit is the output position.
-        long lus = 0, ecrit = 0;
+        // illisibles sums the unreadable bytes reported and is returned; ecrit is the output
+        // position.
+        long illisibles = 0, ecrit = 0;
         var tampon = new byte[Math.Max(1 << 20, Grappe)];
         // The buffer holds whole clusters: 1 MiB with 4096-byte clusters, or a single cluster when
         // clusters are 2 MiB.
@@ -680,31 +681,31 @@ public sealed class Ntfs
             {
                 ct.ThrowIfCancellationRequested();
                 int chunk = (int)Math.Min(max, restant);
-                // ou trims the final chunk to the file size, while restant and lu still advance by
-                // the whole chunk.
-                int ou = (int)Math.Min(chunk, taille - ecrit);
+                // aEcrire trims the final chunk to the file size, while restant and lu still advance
+                // by the whole chunk.
+                int aEcrire = (int)Math.Min(chunk, taille - ecrit);
                 if (lcn < 0 || ecrit >= initialise)     // trou, ou zone jamais écrite : zéros d'office
                     Array.Clear(tampon, 0, chunk);
                 else
                 {
-                    lus += Lecture.Tolerante(d, lu, tampon.AsSpan(0, chunk), ct);
-                    // With initialise 5000, ecrit 4096 and ou 4096, the bytes from 904 on (3192 of
-                    // them) become zeros.
-                    if (ecrit + ou > initialise) Array.Clear(tampon, (int)(initialise - ecrit), (int)(ecrit + ou - initialise));
+                    illisibles += Lecture.Tolerante(d, lu, tampon.AsSpan(0, chunk), ct);
+                    // With initialise 5000, ecrit 4096 and aEcrire 4096, the bytes from 904 on (3192
+                    // of them) become zeros.
+                    if (ecrit + aEcrire > initialise) Array.Clear(tampon, (int)(initialise - ecrit), (int)(ecrit + aEcrire - initialise));
                 }
-                sortie.Write(tampon, 0, ou);
-                ecrit += ou; restant -= chunk; lu += chunk;
+                sortie.Write(tampon, 0, aEcrire);
+                ecrit += aEcrire; restant -= chunk; lu += chunk;
             }
         }
         // Pads when the runs fall short, so the output always has exactly taille bytes.
         if (ecrit < taille) Zeros(sortie, taille - ecrit);
-        return lus;
+        return illisibles;
     }
 
     /// <summary>Fichier compressé NTFS : les grappes sont regroupées en blocs compressés (LZNT1 pur).</summary>
     private long ExtraireCompresse(List<(long vcn, long lcn, long n)> morceaux, long taille, int grappesParUnite, Stream sortie, CancellationToken ct)
     {
-        long lus = 0, ecrit = 0;
+        long illisibles = 0, ecrit = 0;
         // One compression unit in bytes: 16 clusters of 4096 bytes give 64 KiB.
         int unite = grappesParUnite * Grappe;
         byte[] lu = new byte[unite], sortiebloc = new byte[unite];
@@ -720,10 +721,10 @@ public sealed class Ntfs
                 while (q < morceaux.Count && off >= morceaux[q].n) { q++; off = 0; }
                 if (q >= morceaux.Count) break;
                 long lcn = morceaux[q].lcn;
-                if (lcn >= 0) { lus += Lecture.Tolerante(d, (lcn + off) * Grappe, lu.AsSpan(lues * Grappe, Grappe), ct); lues++; }
+                if (lcn >= 0) { illisibles += Lecture.Tolerante(d, (lcn + off) * Grappe, lu.AsSpan(lues * Grappe, Grappe), ct); lues++; }
                 off++;
             }
-            int ou = (int)Math.Min(unite, taille - ecrit);
+            int aEcrire = (int)Math.Min(unite, taille - ecrit);
             // The number of stored clusters decides the case: none is a hole, all is raw data,
             // fewer is compressed data. With 16 per unit, 9 stored clusters followed by 7 sparse
             // ones are decompressed.
@@ -734,12 +735,12 @@ public sealed class Ntfs
                 Array.Clear(sortiebloc);
                 // A damaged unit stays zero, and its length is added to the unreadable count.
                 try { Lznt1(lu.AsSpan(0, lues * Grappe), sortiebloc); }
-                catch (Exception e) when (e is IndexOutOfRangeException or ArgumentException) { lus += ou; }   // bloc abîmé : zéros
+                catch (Exception e) when (e is IndexOutOfRangeException or ArgumentException) { illisibles += aEcrire; }   // bloc abîmé : zéros
             }
-            sortie.Write(sortiebloc, 0, ou);
-            ecrit += ou;
+            sortie.Write(sortiebloc, 0, aEcrire);
+            ecrit += aEcrire;
         }
-        return lus;
+        return illisibles;
     }
 
     /// <summary>Décompression LZNT1 (format des fichiers compressés NTFS). Tolérante : s'arrête net sur des octets abîmés.</summary>

@@ -105,8 +105,8 @@ internal sealed class PageRecuperation : UserControl
 
         // En-tête du tableau
         var entete = new Grid { ColumnDefinitions = new(Colonnes), Margin = new(12, 0, 12, 0) };
-        string[] ens = ["", "Nom", "Dossier", "Taille", "Modifié le", "État"];
-        for (int i = 0; i < ens.Length; i++) entete.Children.Add(Ui.Dans(Ui.Texte(ens[i], 12, true, Ui.Doux), 0, i));
+        string[] entetes = ["", "Nom", "Dossier", "Taille", "Modifié le", "État"];
+        for (int i = 0; i < entetes.Length; i++) entete.Children.Add(Ui.Dans(Ui.Texte(entetes[i], 12, true, Ui.Doux), 0, i));
 
         Content = new Grid
         {
@@ -291,7 +291,7 @@ internal sealed class PageRecuperation : UserControl
                 {
                     // The code runs on the worker here, so the status text is posted to the UI
                     // thread.
-                    f_Etat("Aucune partition NTFS dans la table : recherche des partitions perdues sur tout le disque…");
+                    AfficherEtat("Aucune partition NTFS dans la table : recherche des partitions perdues sur tout le disque…");
                     // The lost partitions found are tried largest first, in the same way as the
                     // table's partitions.
                     var perdues = Partitions.ChercherNtfs(ouvert!, p => progresRecherche = p, ct).OrderByDescending(p => p.Longueur).ToList();
@@ -353,7 +353,7 @@ internal sealed class PageRecuperation : UserControl
     /// <summary>
     /// This can be called from the worker thread, so f.Etat runs through the UI dispatcher.
     /// </summary>
-    private void f_Etat(string t) => Dispatcher.UIThread.Post(() => f.Etat(t));
+    private void AfficherEtat(string t) => Dispatcher.UIThread.Post(() => f.Etat(t));
 
     /// <summary>
     /// The genre filter is applied first. The text then matches, ignoring case, any of name, folder

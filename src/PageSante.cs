@@ -66,7 +66,7 @@ sealed class PageSante : UserControl
         // Drive number 1 gets the first list of tuples, any other drive the second; the third
         // tuple item goes only into the thresholds table.
         var donnees = new byte[512]; var seuils = new byte[512];
-        (int id, int val, int pire, long brut)[] ds = disque.Numero == 1
+        (int id, int val, int seuil, long brut)[] ds = disque.Numero == 1
             ? new (int, int, int, long)[] {
                 (1, 78, 6, 61234567), (3, 96, 0, 0), (4, 99, 20, 1873), (5, 98, 10, 16),
                 (7, 82, 45, 152345678), (9, 71, 0, 25911), (10, 100, 97, 0), (12, 99, 20, 1202),
@@ -89,7 +89,7 @@ sealed class PageSante : UserControl
             // The raw count is stored lowest byte first: 1873 (0x0751) becomes 0x51, then 0x07,
             // then zeros.
             for (int k = 0; k < 6; k++) donnees[t + 5 + k] = (byte)(ds[i].brut >> 8 * k);
-            seuils[t] = (byte)ds[i].id; seuils[t + 1] = (byte)ds[i].pire;
+            seuils[t] = (byte)ds[i].id; seuils[t + 1] = (byte)ds[i].seuil;
         }
         var b = new Bilan();
         Sante.Interpreter(b, donnees, seuils);

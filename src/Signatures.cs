@@ -122,7 +122,7 @@ public sealed class Signatures
     // Copie f.Debut..f.Debut+f.Taille dans le flux, secteur par secteur.
     public static long Extraire(IDisque d, Fichier f, Stream sortie, CancellationToken ct)
     {
-        long ecrit = 0;
+        long illisibles = 0;
         long restant = f.Taille;
         long pos = f.Debut;
         byte[] tampon = new byte[1024 * 1024];
@@ -139,13 +139,13 @@ public sealed class Signatures
             if (lu <= 0)
                 break;
             // The return value sums what Lecture.Tolerante reports for each chunk.
-            ecrit += Lecture.Tolerante(d, pos, tampon.AsSpan(0, lu), ct);
+            illisibles += Lecture.Tolerante(d, pos, tampon.AsSpan(0, lu), ct);
             sortie.Write(tampon, 0, Math.Min(voulu, lu));
             pos += lu;
             // restant drops by voulu even when fewer bytes were written, so the loop always ends.
             restant -= voulu;
         }
-        return ecrit;
+        return illisibles;
     }
 
     // Octets d'amorce caractéristiques d'un type (rejet rapide du reste des fenêtres).
@@ -743,7 +743,7 @@ public sealed class Signatures
             int couche = (int)(h >> 17) & 3;
             int debit = (int)(h >> 12) & 15;
             int freq = (int)(h >> 10) & 3;
-            int accu = (int)(h >> 9) & 1;
+            int bourrage = (int)(h >> 9) & 1;
             // Stops at version value 1, any layer value other than 1, bitrate index 0 or 15, or
             // frequency index 3.
             if (ver == 1 || couche != 1 || debit is 0 or 15 || freq == 3)
@@ -762,7 +762,7 @@ public sealed class Signatures
             int kbps = ver == 3 ? DebitsV1[debit] : DebitsV2[debit];
             // Version 3 at 128 kbit/s and 44100 Hz gives 144000 × 128 / 44100 = 417 bytes, plus 1
             // when the padding bit is set.
-            int taille = (ver == 3 ? 144000 : 72000) * kbps / frequence + accu;
+            int taille = (ver == 3 ? 144000 : 72000) * kbps / frequence + bourrage;
             if (taille < 24)
                 break;
             pos += taille;

@@ -273,7 +273,7 @@ public sealed class Surface
         var ecrit = new byte[grain];
         var zero = new byte[grain];
         // Number of logical sectors in one grain, used to update the counters and Resoudre.
-        int euxParGrain = grain / secteur;
+        int secteursParGrain = grain / secteur;
 
         foreach (var zone in Mauvais)
         {
@@ -286,7 +286,7 @@ public sealed class Surface
                 // A partial grain past the end of the disk is skipped.
                 if (p + grain > d.Longueur) break;
                 long num = p / secteur;
-                string quoi = euxParGrain == 1 ? $"Secteur {num:N0}" : $"Secteurs {num:N0} à {num + euxParGrain - 1:N0}";
+                string quoi = secteursParGrain == 1 ? $"Secteur {num:N0}" : $"Secteurs {num:N0} à {num + secteursParGrain - 1:N0}";
                 Position = p;
                 int c = Case(p);
                 bool lu = false;
@@ -308,21 +308,21 @@ public sealed class Surface
                         // A mismatch is thrown as an ordinary disk error so that the catch below
                         // counts the grain as irreparable.
                         if (!ecrit.AsSpan().SequenceEqual(tampon)) throw new ErreurDisque(23, "relecture différente");
-                        Recuperes += euxParGrain; Dire($"{quoi} : relu à l'essai {essai - 1}, réécrit, rien de perdu.");
-                        for (int k = 0; k < euxParGrain; k++) Resoudre(c, false);
+                        Recuperes += secteursParGrain; Dire($"{quoi} : relu à l'essai {essai - 1}, réécrit, rien de perdu.");
+                        for (int k = 0; k < secteursParGrain; k++) Resoudre(c, false);
                     }
                     else if (o.Remplacer)
                     {
                         // The zeros are read back without comparing, so the grain counts as
                         // replaced unless the write or the read fails.
                         d.Ecrire(p, zero); d.Lire(p, ecrit);
-                        Remplaces += euxParGrain; Dire($"{quoi} : illisible après {o.Tentatives} essais, remplacé (son contenu est perdu).");
-                        for (int k = 0; k < euxParGrain; k++) Resoudre(c, true);
+                        Remplaces += secteursParGrain; Dire($"{quoi} : illisible après {o.Tentatives} essais, remplacé (son contenu est perdu).");
+                        for (int k = 0; k < secteursParGrain; k++) Resoudre(c, true);
                     }
                     else Dire(quoi + " : toujours illisible, laissé tel quel.");
                 }
                 catch (ErreurDisque x) when (!x.Disparu)
-                { Irreparables += euxParGrain; Carte[c] = Etat.Irreparable; Dire(quoi + " : irréparable, le disque refuse (" + x.Message + ")."); }
+                { Irreparables += secteursParGrain; Carte[c] = Etat.Irreparable; Dire(quoi + " : irréparable, le disque refuse (" + x.Message + ")."); }
             }
             // A cancellation ends the whole walk, not just the current run.
             if (ct.IsCancellationRequested) break;

@@ -108,7 +108,7 @@ internal static class Win
         return DeviceIoControl(h, IOCTL_STORAGE_QUERY_PROPERTY, q, 12, b, taille, out var retour, IntPtr.Zero) ? retour : 0;
     }
     /// <summary>Modèle, numéro de série et bus du disque, et s'il est amovible (clé, carte SD).</summary>
-    public static unsafe (string Modele, string Firmware, string Bus, bool Amovible) Identite(SafeFileHandle h)
+    public static unsafe (string Modele, string Serie, string Bus, bool Amovible) Identite(SafeFileHandle h)
     {
         // Property 0 is read into 1 KiB; the strings are located by int offsets stored inside the
         // returned data.
@@ -133,7 +133,7 @@ internal static class Win
         int bus = *(int*)(b + 28);
         string nomBus = bus switch { 1 => "SCSI", 3 => "ATA", 7 => "USB", 8 => "RAID", 10 => "SAS", 11 => "SATA",
             12 => "carte SD", 13 => "carte MMC", 14 => "virtuel", 15 => "virtuel", 17 => "NVMe", _ => "" };
-        // The third string comes from offset 24, and byte 10 decides Amovible.
+        // The serial number comes from offset 24, and byte 10 decides Amovible.
         return (modele, Texte(24), nomBus, b[10] != 0);
     }
 
@@ -159,7 +159,7 @@ internal static class Win
     }
 
     /// <summary>
-    /// Builds a "length|model|string at 24" key, using the geometry length when the length query
+    /// Builds a "length|model|serial" key, using the geometry length when the length query
     /// gives nothing.
     /// </summary>
     public static string Empreinte(SafeFileHandle h)
