@@ -11,7 +11,7 @@ namespace SecteurFacile;
 /// <summary>Le carré d'un secteur de la grille.</summary>
 sealed class CarteSurface : Avalonia.Controls.Control
 {
-    public Surface Surface;
+    public Surface? Surface;
 
     public override void Render(DrawingContext g)
     {

@@ -278,7 +278,7 @@ public sealed class Fenetre : Window
     /// "Arrêté." when it was cancelled, otherwise the job's own text, which also becomes the
     /// status.
     /// </summary>
-    public async Task<string?> Travailler(string nom, Func<CancellationToken, string> travail, Action rafraichir)
+    public async Task<string?> Travailler(string nom, Func<CancellationToken, string> travail, Action? rafraichir)
     {
         if (tache != null)
         {

@@ -242,7 +242,7 @@ internal sealed class PageRecuperation : UserControl
 
         // Rapide et Profonde lisent le même système de fichiers ; les signatures, elles, n'ont
         // besoin d'aucune structure : c'est la dernière manière qui reste quand tout a été formaté.
-        string faits = await f.Travailler("Analyse de " + s.Titre + "…", ct =>
+        string? faits = await f.Travailler("Analyse de " + s.Titre + "…", ct =>
         {
             // An image sets disqueSource to -2. A volume is flushed through Volumes.Vider first
             // when it is readable, ignoring any error, and is then opened directly.

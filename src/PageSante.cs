@@ -29,7 +29,7 @@ sealed class PageSante : UserControl
     /// The drive chosen last: Demo reads it, and Disque compares against it to notice a newer
     /// choice.
     /// </summary>
-    InfoDisque disque;
+    InfoDisque? disque;
 
     public PageSante(Fenetre f)
     {
@@ -41,7 +41,7 @@ sealed class PageSante : UserControl
     /// Records the choice before any await and shows a placeholder while reading. Any exception
     /// from the read becomes a Bilan carrying only the message as Raison.
     /// </summary>
-    public async void Disque(InfoDisque d)
+    public async void Disque(InfoDisque? d)
     {
         disque = d;
         contenu.Children.Clear();
